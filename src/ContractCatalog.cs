@@ -275,17 +275,17 @@ namespace BingBongContracts
 
         public static bool IsNaturalFood(Item item)
         {
-            return item != null && (item.itemTags & (ItemTags.Berry | ItemTags.Mushroom)) != 0;
+            return item != null && (item.itemTags & (Item.ItemTags.Berry | Item.ItemTags.Mushroom)) != 0;
         }
 
         public static bool IsPackagedFood(Item item)
         {
-            return item != null && (item.itemTags & ItemTags.PackagedFood) != 0;
+            return item != null && (item.itemTags & Item.ItemTags.PackagedFood) != 0;
         }
 
         public static bool IsMushroomShopItem(Item item)
         {
-            return item != null && (item.itemTags & (ItemTags.Consumable | ItemTags.Mushroom)) != 0;
+            return item != null && (item.itemTags & (Item.ItemTags.Consumable | Item.ItemTags.Mushroom)) != 0;
         }
 
         public static bool IsHighValueItem(Item item)
@@ -1253,7 +1253,7 @@ namespace BingBongContracts
         {
             // Regional collection tags count as map harvest, so a tagged non-food item still falls
             // in the food or harvest transport branch.
-            return (entry.Item.itemTags & (ItemTags.PackagedFood | ItemTags.Berry | ItemTags.Mushroom)) != 0 ||
+            return (entry.Item.itemTags & (Item.ItemTags.PackagedFood | Item.ItemTags.Berry | Item.ItemTags.Mushroom)) != 0 ||
                 HasAny(entry.Tags, CollectionTags);
         }
 
@@ -1306,7 +1306,7 @@ namespace BingBongContracts
                 return Math.Clamp(floatData.Value, 0f, 1f);
             }
 
-            if (data.data.TryGetValue(DataEntryKey.Uses, out value))
+            if (data.data.TryGetValue(DataEntryKey.ItemUses, out value))
             {
                 int remaining = value is IntItemData intData
                     ? intData.Value

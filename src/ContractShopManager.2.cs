@@ -307,7 +307,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
             if (offer.State != ContractState.Active
                 || offer.OriginShopId != originShop.ShopId
                 || offer.SpecialFailed
-                || offer.SpecialTask is not (SpecialTaskId.KeepHighGround or SpecialTaskId.SafePassage))
+                || offer.SpecialTask is not (SpecialTaskId.NoFoodUntilNextShop or SpecialTaskId.NoItemUseUntilNextShop))
                 continue;
             CompleteSpecialOffer(offer);
         }
@@ -511,7 +511,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         if (offer.Accepted)
         {
             Vector3 position = GetStandingPaperPosition(shop, displayLuggage, displayIndex, displayCount);
-            Item page = SpawnDisplayItem(displayLuggage, itemPrefab, position, Quaternion.identity);
+            Item page = SpawnDisplayItem(displayLuggage, itemPrefab, position, Quaternion.identity, null);
             AlignStandingPaper((Guidebook)page, shop, position);
             BingBongContractPageVisual.Attach((Guidebook)page, offer);
             RegisterDisplay(shop, page, null, offer, displayIndex, 1, displayLuggage, null);
@@ -553,7 +553,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         // The closed-bag spawn rotation is tilted so the bag's up axis lines up with the lid
         // normal, which lays the scroll flat against the lid.
         Quaternion spawnRotation = Quaternion.FromToRotation(displayLuggage.transform.up, panelNormal) * closedBagRotation;
-        Item item = SpawnDisplayItem(displayLuggage, itemPrefab, spawnPosition, spawnRotation);
+        Item item = SpawnDisplayItem(displayLuggage, itemPrefab, spawnPosition, spawnRotation, null);
         RegisterDisplay(shop, item, null, offer, displayIndex, 1, displayLuggage, null);
     }
 
@@ -627,7 +627,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         CampShop shop = departureShop;
         // Stock opens only while closed and only when no accepted, unsettled contract still
         // targets this shop's bag.
-        if (shop == null || shop.StockState != ShopStockState.Closed)
+        if (shop == null || shop.StockState != ShopStockState.Locked)
             return;
         for (int i = 0; i < contracts.Count; i++)
         {
@@ -639,7 +639,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         // The state is Opening while the luggage is opened, and becomes Open right after.
         shop.StockState = ShopStockState.Opening;
         for (int i = 0; i < shop.Containers.Count; i++)
-            OpenDisplayLuggage(shop.Containers[i]);
+            OpenDisplayLuggage(shop.Containers[i], spawnItems: false);
         shop.StockState = ShopStockState.Open;
         if (GreedyAscentRuntime.Active && shop.Region == RouteRegion.Peak && !helicopterTicketPurchased)
             SpawnHelicopterTicket(shop);
@@ -652,7 +652,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         Luggage luggage = shop.Containers[1];
         // The wait covers the open delay plus the open animation. If the party has moved on to
         // another shop in the meantime, population is skipped.
-        yield return new WaitForSeconds(luggage.timeToOpen + GetAnimationDuration(luggage.GetComponent<Animator>(), "Luggage_Open"));
+        yield return new WaitForSeconds(luggage.timeToOpen + GetAnimationDuration(luggage.GetComponent<Animator>(), "Luggage_Open", 0.5f));
         if (departureShop != shop)
             yield break;
 

@@ -101,7 +101,7 @@ namespace BingBongContracts
             BindDestinationContracts(oldDepartureShop, nextShop.Inventory);
             departureShop = nextShop;
             Segment segment = campfire.advanceToSegment;
-            RouteRegion region = ContractCatalog.ResolveRegion(segment, MapHandler.GetBiomeForSegment(segment));
+            RouteRegion region = ContractCatalog.ResolveRegion((int)segment, MapHandler.GetBiomeForSegment((int)segment));
             if (!TryRestoreDepartureShop(nextShop, region))
             {
                 ActivateDepartureShop(nextShop, region);
@@ -612,7 +612,7 @@ namespace BingBongContracts
             if (!anyPlayerItem)
             {
                 Campfire campfire = ((List<Campfire>)AllCampfiresField.GetValue(null))
-                    .Find(light => light.advanceToSegment == shop.Segment);
+                    .Find(light => light.GetInstanceID() == shop.ShopId);
                 RespawnChest scoutStatue = MapHandler.BaseCampScoutStatue;
                 float maximumDistance = shop.Progress == 0
                     ? CampfireNpcRayDistance

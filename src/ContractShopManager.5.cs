@@ -167,7 +167,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         // Zombie appearances use the mushroom zombie prefab and all others use the normal
         // character prefab. The NPC spawns 2 above its ground point.
         var npc = PhotonNetwork.Instantiate(
-            appearance.Variant is NpcVariant.Zombie or NpcVariant.PlayerZombie
+            appearance.Variant is NpcVariant.MushroomZombie or NpcVariant.PlayerZombie
                 ? "MushroomZombie"
                 : "Character",
             placement.NpcGround + Vector3.up * 2f,
@@ -421,7 +421,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
             return;
         }
 
-        if (layout != LuggageLayout.Native)
+        if (layout != LuggageLayout.Original)
         {
             for (var slot = 0; slot < spots.Count; slot++)
             {
@@ -1044,7 +1044,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
             return entry.Item1;
         }
 
-        if (layout is LuggageLayout.Native)
+        if (layout is LuggageLayout.Original)
         {
             var nativeSlots = (List<Transform>)LuggageGetSpawnSpotsMethod.Invoke(container, null);
             luggageSpawnLayouts[container] = (nativeSlots, container);

@@ -296,7 +296,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         displays[item.photonView.ViewID] = display;
         PrepareProtectedDisplay(item);
         shop.Displays.Add(display);
-        if (contractOffer is { State: ContractState.Available })
+        if (contractOffer is { State: ContractState.Offered })
             SetDisplayHighlight(display, false);
     }
 
@@ -515,7 +515,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
             {
                 var specialType = (SpecialDisplayType)saved.special;
                 RegisterDisplay(shop, item, product, contract, container: saved.container == -1 ? null : shop.Containers[saved.container], specialType: specialType);
-                if (saved.special == (int)SpecialDisplayType.TicketExchange)
+                if (saved.special == (int)SpecialDisplayType.HelicopterTicket)
                 {
                     BingBongContractPageVisual.AttachTicket((Guidebook)item);
                     PlayGoldenPoof(keeper.GetComponent<Character>(), item.Center());

@@ -272,7 +272,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
     internal void HandleFeedStarted(int giverId, int receiverId, float duration)
     {
-        if (giverId == receiverId || !this.IsPlayerView(giverId) || !this.IsPlayerView(receiverId))
+        if (giverId == receiverId || !IsPlayerView(giverId) || !IsPlayerView(receiverId))
         {
             return;
         }
@@ -299,14 +299,14 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
     internal void HandleItemConsumed(Item item, int consumerId)
     {
-        if (item == null || !this.IsPlayerView(consumerId))
+        if (item == null || !IsPlayerView(consumerId))
         {
             return;
         }
 
         // Food is handled apart from other items: eating fails the no-food task but never the
         // no-item-use task.
-        if (this.IsFoodTaskItem(item))
+        if (IsFoodTaskItem(item))
         {
             this.FailPersonalSpecialTask(SpecialTaskId.NoFoodUntilNextShop, consumerId);
             this.ReportSpecialTaskProgress(SpecialTaskId.EatFood);
@@ -329,12 +329,12 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
     internal void HandleItemUseReduced(Item item, int beforeUses)
     {
-        if (item?.holderCharacter == null || !this.IsPlayerCharacter(item.holderCharacter) || this.IsFoodTaskItem(item))
+        if (item?.holderCharacter == null || !IsPlayerCharacter(item.holderCharacter) || IsFoodTaskItem(item))
         {
             return;
         }
 
-        OptionableIntItemData usesData = item.GetData<OptionableIntItemData>(DataEntryKey.Uses);
+        OptionableIntItemData usesData = item.GetData<OptionableIntItemData>(DataEntryKey.ItemUses);
         // Counts only when the remaining uses actually fell, e.g. 3 before and 2 after; no data or
         // an unchanged count is ignored.
         if (!usesData.HasData || usesData.Value >= beforeUses)
@@ -348,7 +348,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
     internal void HandleConsumedItem(Character character, ushort itemId)
     {
-        if (!this.IsPlayerCharacter(character) || !ItemDatabase.TryGetItem(itemId, out Item item) || this.IsFoodTaskItem(item))
+        if (!IsPlayerCharacter(character) || !ItemDatabase.TryGetItem(itemId, out Item item) || IsFoodTaskItem(item))
         {
             return;
         }
@@ -359,7 +359,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
     internal void HandleItemPickedUp(Character character, ushort itemId)
     {
-        if (this.IsPlayerCharacter(character))
+        if (IsPlayerCharacter(character))
         {
             this.RecordUniqueItemType(SpecialTaskId.PickDifferentItems, itemId);
         }
@@ -375,7 +375,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
     internal void HandleMushroomBounce(Character character)
     {
-        if (this.IsPlayerCharacter(character))
+        if (IsPlayerCharacter(character))
         {
             this.ReportSpecialTaskProgress(SpecialTaskId.MushroomBounce);
         }
@@ -419,7 +419,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
     internal void HandleGeothermalCook(Item item)
     {
-        if (item?.data != null && this.IsFoodTaskItem(item))
+        if (item?.data != null && IsFoodTaskItem(item))
         {
             this.RecordUniqueItemGuid(SpecialTaskId.GeothermalCook, item.data.guid);
         }
@@ -433,7 +433,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         }
 
         this.RecordUniqueItemGuid(SpecialTaskId.CookItems, item.data.guid);
-        int cookedAmount = item.GetData<IntItemData>(DataEntryKey.Cooked).Value;
+        int cookedAmount = item.GetData<IntItemData>(DataEntryKey.CookedAmount).Value;
         if (cookedAmount <= 0)
         {
             return;
@@ -465,7 +465,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
     internal void HandlePlayerUsedItem(Character character, ushort itemId)
     {
-        if (!this.IsPlayerCharacter(character) || !ItemDatabase.TryGetItem(itemId, out Item item) || this.IsFoodTaskItem(item))
+        if (!IsPlayerCharacter(character) || !ItemDatabase.TryGetItem(itemId, out Item item) || IsFoodTaskItem(item))
         {
             return;
         }
@@ -475,7 +475,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
     internal void HandleOneShotItemUsed(ushort itemId)
     {
-        if (!ItemDatabase.TryGetItem(itemId, out Item item) || this.IsFoodTaskItem(item) || item.GetComponent<Action_ReduceUses>() != null)
+        if (!ItemDatabase.TryGetItem(itemId, out Item item) || IsFoodTaskItem(item) || item.GetComponent<Action_ReduceUses>() != null)
         {
             return;
         }
@@ -494,7 +494,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
                 continue;
             }
 
-            if (this.IsStageAmuletTakenFromStatue(offer.OriginRegion, itemId))
+            if (IsStageAmuletTakenFromStatue(offer.OriginRegion, itemId))
             {
                 this.CompleteSpecialOffer(offer);
             }
@@ -807,7 +807,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         // them empty.
         this.cachedHotSpringWaters.Clear();
         this.cachedGeyserAreas.Clear();
-        if (region == RouteRegion.Tropics || region == RouteRegion.Volcano)
+        if (region == RouteRegion.Alpine || region == RouteRegion.Mesa)
         {
             MeshRenderer[] waters = UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None);
             for (int waterIndex = 0; waterIndex < waters.Length; waterIndex++)

@@ -99,12 +99,12 @@ internal sealed class ContractOffer
     /// <summary>
     /// Accepted covers every state other than Available, including settled ones.
     /// </summary>
-    public bool Accepted => State != ContractState.Available;
+    public bool Accepted => State != ContractState.Offered;
 
     /// <summary>
     /// Settled is true for both completed and failed contracts, whichever ended them.
     /// </summary>
-    public bool Settled => State is ContractState.Completed or ContractState.Failed;
+    public bool Settled => State is ContractState.Completed or ContractState.Defaulted;
 
     public bool Completed => State == ContractState.Completed;
 }

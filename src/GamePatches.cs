@@ -655,7 +655,7 @@ namespace BingBongContracts
         private static void BeforeItemUseReduced(Action_ReduceUses __instance, out int __state)
         {
             OptionableIntItemData data = __instance.GetComponent<Item>()
-                .GetData<OptionableIntItemData>(DataEntryKey.CurrentUses);
+                .GetData<OptionableIntItemData>(DataEntryKey.ItemUses);
             // A value of -1 marks an item without a uses counter, and the postfix then skips it.
             __state = data.HasData ? data.Value : -1;
         }

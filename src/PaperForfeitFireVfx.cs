@@ -10,7 +10,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using static BingBongContracts.BingBongContractsPlugin;
+using static BingBongContracts.Plugin;
 
 namespace BingBongContracts
 {

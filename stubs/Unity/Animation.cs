@@ -46,7 +46,7 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        private Dictionary<string, object> parameters = new();
+        private readonly Dictionary<string, float> parameters = new();
         private AnimatorStateInfo current;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 
@@ -56,15 +56,7 @@ namespace UnityEngine
         public void Update(float deltaTime) { }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => current;
 
-        private void Set(string name, object value) => parameters = new Dictionary<string, object>(parameters) { [name] = value };
-        private T Get<T>(string name) => parameters.TryGetValue(name, out object v) && v is T t ? t : default;
-        public void SetFloat(string name, float value) => Set(name, value);
-        public float GetFloat(string name) => Get<float>(name);
-        public void SetBool(string name, bool value) => Set(name, value);
-        public bool GetBool(string name) => Get<bool>(name);
-        public void SetInteger(string name, int value) => Set(name, value);
-        public int GetInteger(string name) => Get<int>(name);
-        public void SetTrigger(string name) => Set(name, true);
-        public void ResetTrigger(string name) => Set(name, false);
+        public void SetFloat(string name, float value) => parameters[name] = value;
+        public float GetFloat(string name) => parameters.GetValueOrDefault(name);
     }
 }

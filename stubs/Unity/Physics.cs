@@ -24,7 +24,6 @@ namespace UnityEngine
         public int value { get => mask; set => mask = value; }
         public static implicit operator int(LayerMask m) => m.mask;
         public static implicit operator LayerMask(int v) => new() { mask = v };
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Count ? Names[layer] ?? "" : "";
         public static int NameToLayer(string name)
         {
             if (string.IsNullOrEmpty(name)) return -1;
@@ -301,7 +300,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         private Mesh mesh;
-        public bool convex { get; set; }
         public Mesh sharedMesh { get => mesh ?? GetComponent<MeshFilter>()?.sharedMesh; set => mesh = value; }
         internal override ColliderShape Shape
         {
@@ -314,10 +312,8 @@ namespace UnityEngine
     {
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
         public LayerMask includeLayers { get; set; }
         public LayerMask excludeLayers { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }
 }

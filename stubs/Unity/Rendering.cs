@@ -204,14 +204,12 @@ namespace UnityEngine
     {
         private RenderTextureDescriptor desc;
         public static RenderTexture active { get; set; }
-        public bool isCreated { get; private set; }
         public RenderTexture(int width, int height, int depth) : this(new RenderTextureDescriptor(width, height, RenderTextureFormat.ARGB32, depth)) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(new RenderTextureDescriptor(width, height, format, depth)) { }
         public RenderTexture(RenderTextureDescriptor descriptor) { desc = descriptor; Resize(descriptor.width, descriptor.height); }
         public RenderTextureDescriptor descriptor => desc;
-        public RenderTextureFormat format => desc.colorFormat;
-        public bool Create() => isCreated = true;
-        public void Release() { isCreated = false; px = null; }
+        public bool Create() => true;
+        public void Release() => px = null;
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format,
             RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default) => new(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) { temp.Release(); Destroy(temp); } }

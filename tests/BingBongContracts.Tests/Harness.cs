@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BingBongContracts;
+using Newtonsoft.Json.Linq;
 using Photon.Pun;
 using StandIn;
 using UnityEngine;
@@ -39,6 +40,10 @@ internal static class Game
     internal static IEnumerable<GameObject> SceneRoots() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects();
 
     internal static ContractShopManager Shop => ContractShopManager.Instance;
+
+    /// <summary>The host's shop state as the plug-in writes it into the room for the other players.</summary>
+    internal static JObject State() =>
+        JObject.Parse((string)PhotonNetwork.CurrentRoom.CustomProperties["BingBong.Shop.v1"] ?? "{}");
 }
 
 /// <summary>A ground, a map with two campfires of different segments, the game's UI singletons and the
@@ -66,7 +71,8 @@ internal sealed class World
         for (int i = 0; i < 4; i++)
         {
             var statue = new GameObject("Scout Statue " + i).AddComponent<RespawnChest>();
-            statue.transform.position = new Vector3(-20f, 0f, i * 120f - 20f);
+            // The base-camp statue of segment i stands beside the campfire that leads to it.
+            statue.transform.position = new Vector3(-12f, 0f, (i - 1) * 120f);
             map.baseCampScoutStatues.Add(statue);
         }
 

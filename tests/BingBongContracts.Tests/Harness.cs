@@ -32,8 +32,13 @@ internal static class Game
         GameContent.Load();
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         Assert.True(Host.StepUntil(() => Host.Log.Any(line => line.Contains("Registered Greedy ascent"))));
+        Assert.Empty(Host.Exceptions);
         kept = SceneRoots().ToHashSet();
+        LoadLog = Host.Log.ToList();
     }
+
+    /// <summary>The log written while the plug-in loaded; each world clears Host.Log for its own test.</summary>
+    internal static List<string> LoadLog { get; private set; }
 
     internal static bool Kept(GameObject root) => kept.Contains(root);
 
@@ -57,7 +62,11 @@ internal sealed class World
     internal World(bool startRun = true)
     {
         Game.Load();
+        // The previous test's shop finishes opening before its world is taken down.
+        Host.StepSeconds(2f);
         foreach (GameObject root in Game.SceneRoots().ToArray()) if (!Game.Kept(root)) Object.DestroyImmediate(root);
+        Host.Log.Clear();
+        Host.Exceptions.Clear();
         Network.LocalIsMasterClient = true;
 
         var ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("Map") };

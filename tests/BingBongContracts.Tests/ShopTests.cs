@@ -52,6 +52,20 @@ public class ShopTests
     }
 
     [Fact]
+    public void TheMaintenanceOpensAShopAtACampfireLitBeforeTheRunStarted()
+    {
+        var world = new World(startRun: false);
+        // The campfire is lit while the island loads, before the run is active.
+        world.Kiosk.StartGame(0);
+        world.First.Light_Rpc(true);
+        Host.StepSeconds(3f);
+
+        var state = Game.State();
+        Assert.InRange(Distance(Keeper(state), world.First), 1f, 20f);
+        Assert.Contains(state["displays"], d => (bool)d["product"]);
+    }
+
+    [Fact]
     public void ReachingTheSummitBuildsTheScoutmastersPeakShop()
     {
         var world = new World();

@@ -14,13 +14,12 @@ public class StartTests
     {
         Game.Load();
 
-        Assert.Contains(Host.Log, line => line.Contains("BingBong Trading Co. 1.0.0 loaded"));
+        Assert.Contains(Game.LoadLog, line => line.Contains("BingBong Trading Co. 1.0.0 loaded"));
         Assert.Contains(Plugin.PluginGuid, Harmony.GetPatchInfo(AccessTools.Method(typeof(Campfire), "Light_Rpc")).Owners);
         Assert.NotEqual(Plugin.ContractsHudLocalizationKey, LocalizedText.GetText(Plugin.ContractsHudLocalizationKey));
         Assert.True(File.Exists(Path.Combine(Game.Root, "BepInEx", "config", "BingBongContracts", "CatalogItems.csv")));
         Assert.NotEmpty(ContractCatalog.items);
         Assert.True(ItemDatabase.TryGetItem(GiftItemRegistry.ItemId, out Item gift));
         Assert.Equal(GiftItemRegistry.PrefabName, gift.gameObject.name);
-        Assert.Empty(Host.Exceptions);
     }
 }

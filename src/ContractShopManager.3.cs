@@ -597,7 +597,8 @@ namespace BingBongContracts
             {
                 if (slot?.prefab == null) return;
                 anyPlayerItem = true;
-                if (ItemDatabase.TryGetItem(slot.prefab.itemID, out Item item) && ContractCatalog.IsStockItem(item))
+                if (ItemDatabase.TryGetItem(slot.prefab.itemID, out Item item) &&
+                    !excluded.Contains(item.itemID) && ContractCatalog.IsStockItem(item))
                     playerItems.Add(item);
             }
             foreach (var character in PlayerHandler.GetAllPlayerCharacters())

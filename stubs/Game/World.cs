@@ -55,13 +55,15 @@ public class Campfire : MonoBehaviour
 
     private void OnDestroy() => ALL_CAMPFIRES.Remove(this);
 
-    // Lighting the campfire of a segment's end moves the map on to the segment it leads to.
+    // Lighting the campfire of a segment's end moves the map on to the segment it leads to; the host
+    // quicksaves the run there.
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Light_Rpc(bool updateSegment)
     {
         lit = true;
         if (updateSegment && MapHandler.Exists) MapHandler.Instance.currentSegment = advanceToSegment;
+        if (updateSegment && PhotonNetwork.IsMasterClient) Peak.Quicksave.SaveNow();
     }
 }
 

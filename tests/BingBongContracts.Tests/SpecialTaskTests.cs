@@ -1,0 +1,326 @@
+using System.Linq;
+using Photon.Pun;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+namespace BingBongContracts.Tests;
+
+[Collection("host")]
+public class SpecialTaskTests
+{
+    // Places the chosen task on a scroll of the open shop and accepts it the player's way: two
+    // pings on the scroll, standing beside it. `before` runs while the task is only offered.
+    private static ContractOffer Accept(World world, SpecialTaskId task, System.Action before = null)
+    {
+        Assert.True(Game.Shop.TryForceSpecialTaskForTest(task, out int offerId, out string message), message);
+        ContractOffer offer = Game.Shop.ContractOffers.Single(o => o.Id == offerId);
+        before?.Invoke();
+        Item scroll = null;
+        Assert.True(Host.StepUntil(() => (scroll = ScrollOf(offerId)) != null));
+        Ping(world.Player, scroll.transform.position);
+        Assert.Equal(ContractState.Active, offer.State);
+        return offer;
+    }
+
+    // Lights the campfire and waits until its shop has opened its stock and laid out its offers.
+    private static void OpenShop(World world, Campfire campfire)
+    {
+        int from = Host.Log.Count;
+        world.Light(campfire);
+        Assert.True(Host.StepUntil(() => Host.Log.Skip(from).Any(line => line.Contains("Shop stock unlocked"))));
+    }
+
+    private static Item ScrollOf(int offerId)
+    {
+        var display = Game.State()["displays"]?.FirstOrDefault(d => (int)d["contract"] == offerId);
+        return display == null ? null : PhotonView.Find((int)display["view"])?.GetComponent<Item>();
+    }
+
+    private static void Ping(Character pinger, Vector3 point)
+    {
+        pinger.transform.position += point + Vector3.back * 2f - pinger.Center;
+        for (int i = 0; i < 2; i++)
+        {
+            pinger.photonView.RPC(nameof(PointPinger.ReceivePoint_Rpc), RpcTarget.All, point, Vector3.up);
+            Host.Step();
+        }
+    }
+
+    private static void Eat(Character eater, string itemName)
+    {
+        PickUp(eater, itemName);
+        eater.data.currentItem.Consume(eater.photonView.ViewID);
+        Host.Step();
+    }
+
+    // The item is taken into a free slot and held, as the game does on a pick-up.
+    private static void PickUp(Character character, string itemName)
+    {
+        Item item = PhotonNetwork.InstantiateItemRoom(itemName, character.Center, Quaternion.identity, true).GetComponent<Item>();
+        item.RequestPickup(character.photonView);
+        Host.Step();
+    }
+
+    private static void OpenLuggage(Vector3 at)
+    {
+        var luggage = PhotonNetwork.InstantiateRoomObject("0_Items/LuggageSmall", at, Quaternion.identity).GetComponent<Luggage>();
+        luggage.GetComponent<PhotonView>().RPC(nameof(Luggage.OpenLuggageRPC), RpcTarget.All, true);
+        Host.Step();
+    }
+
+    [Fact]
+    public void AcceptedCountingTaskCompletesAndPaysAfterItsCount()
+    {
+        var world = new World();
+        OpenShop(world, world.First);
+        ContractOffer offer = Accept(world, SpecialTaskId.OpenLuggage);
+        int before = Game.Shop.CoinBalance;
+        for (int i = 0; i < 4; i++) OpenLuggage(new Vector3(20f, 0f, 5f * i));
+        Assert.Equal(4, offer.Progress);
+        Assert.Equal(ContractState.Active, offer.State);
+        OpenLuggage(new Vector3(20f, 0f, 25f));
+        Assert.Equal(ContractState.Completed, offer.State);
+        Assert.Equal(before + offer.Reward, Game.Shop.CoinBalance);
+        Assert.Equal(25, offer.Reward);
+        Assert.Empty(Host.Exceptions);
+    }
+
+    [Fact]
+    public void EatFoodCountsOnlyAcceptedFoodAndItsPageBurnsGoldAtTheNextShop()
+    {
+        var world = new World();
+        var ascent = new GameObject("AscentUI").AddComponent<AscentUI>();
+        OpenShop(world, world.First);
+        ContractOffer offer = Accept(world, SpecialTaskId.EatFood, () => Eat(world.Player, "Apple Berry Red"));
+        Eat(world.Player, "Flare");
+        Eat(world.Player, "Bandages");
+        Assert.Equal(0, offer.Progress);
+        Eat(world.Player, "Apple Berry Red");
+        Eat(world.Player, "Granola Bar");
+        Assert.Equal(2, offer.Progress);
+
+        // Still open at the next camp: its open page stands at the next shop as a settlement page.
+        world.Light(world.Second);
+        Item page = null;
+        Assert.True(Host.StepUntil(() => (page = ScrollOf(offer.Id)) != null));
+        Assert.IsType<Guidebook>(page);
+        int before = Game.Shop.CoinBalance;
+        for (int i = 0; i < 3; i++) Eat(world.Player, "Mushroom Normie");
+        Assert.Equal(ContractState.Completed, offer.State);
+        Assert.Equal(5, offer.Progress);
+        Assert.Equal(before + 20, Game.Shop.CoinBalance);
+        Assert.True(page.GetComponent<PaperBurnDissolveEffect>().IsBurning);
+        Assert.True(Host.StepUntil(() => page == null));
+
+        Host.Step();
+        var progress = ascent.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Single(t => t.name == "Progress" && t.gameObject.activeInHierarchy);
+        Assert.Equal("5 / 5", progress.text);
+        Assert.Contains(progress.GetComponentsInChildren<UnityEngine.UI.Image>(), strike => strike.name == "Strike");
+        Assert.Empty(Host.Exceptions);
+    }
+
+    [Fact]
+    public void DifferentKindsTasksCountEachKindOnce()
+    {
+        var world = new World();
+        MapHandler.Instance.biomes[1] = Biome.BiomeType.Roots;
+        OpenShop(world, world.First);
+        ContractOffer mushrooms = Accept(world, SpecialTaskId.EatDifferentMushrooms);
+        Assert.Equal(RouteRegion.Roots, mushrooms.OriginRegion);
+        Eat(world.Player, "Mushroom Normie");
+        Eat(world.Player, "Mushroom Normie");
+        Eat(world.Player, "Apple Berry Red");
+        Assert.Equal(1, mushrooms.Progress);
+        int before = Game.Shop.CoinBalance;
+        foreach (string kind in new[] { "Mushroom Lace", "Mushroom Chubby", "Mushroom Cluster" }) Eat(world.Player, kind);
+        Assert.Equal(ContractState.Completed, mushrooms.State);
+        Assert.Equal(before + 30, Game.Shop.CoinBalance);
+
+        // Pick-ups reach the host through the player's relay; a kind picked again counts once.
+        ContractOffer picks = Accept(world, SpecialTaskId.PickDifferentItems);
+        string[] kinds = { "Compass", "Compass", "Flare", "Lantern", "Rope Spool", "Binoculars", "Compass", "Bandages" };
+        foreach (string kind in kinds)
+        {
+            PickUp(world.Player, kind);
+            world.Player.refs.items.DropItemRpc(world.Player.refs.items.currentSelectedSlot.Value, world.Player.Center, null);
+        }
+        Assert.Equal(6, picks.Progress);
+        Assert.Equal(ContractState.Active, picks.State);
+        PickUp(world.Player, "Skull");
+        Assert.Equal(ContractState.Completed, picks.State);
+        Assert.Empty(Host.Exceptions);
+    }
+
+    [Fact]
+    public void SoakingInAnAlpineHotSpringCountsTheSecondsSpentInItsWater()
+    {
+        var world = new World();
+        Vector3 spring = world.Second.transform.position + new Vector3(30f, 0f, 0f);
+        NewOnsen(Biome.BiomeType.Alpine, spring);
+        NewOnsen(Biome.BiomeType.Tropics, spring + new Vector3(20f, 0f, 0f));
+        OpenShop(world, world.Second);
+        ContractOffer offer = Accept(world, SpecialTaskId.SoakHotSpring);
+        Assert.Equal(RouteRegion.Alpine, offer.OriginRegion);
+        int before = Game.Shop.CoinBalance;
+
+        // Beside the water, and in the water of a spring outside the region, nothing counts.
+        world.Player.transform.position = spring + new Vector3(5f, 0f, 0f);
+        Host.StepSeconds(2f);
+        world.Player.transform.position = spring + new Vector3(20f, 0f, 0f);
+        Host.StepSeconds(2f);
+        Assert.Equal(0f, offer.SpecialProgressFloat);
+
+        world.Player.transform.position = spring;
+        Host.StepSeconds(5f);
+        Assert.InRange(offer.SpecialProgressFloat, 4f, 5.01f);
+        Assert.Equal((int)offer.SpecialProgressFloat, offer.Progress);
+        Host.StepSeconds(16f);
+        Assert.Equal(ContractState.Completed, offer.State);
+        Assert.Equal(before + 25, Game.Shop.CoinBalance);
+        Assert.Empty(Host.Exceptions);
+    }
+
+    // A hot spring as the map has it: "Onsen" holding its "Water", inside a biome.
+    private static void NewOnsen(Biome.BiomeType biomeType, Vector3 at)
+    {
+        var biome = new GameObject(biomeType.ToString()).AddComponent<Biome>();
+        biome.biomeType = biomeType;
+        var onsen = new GameObject("Onsen");
+        onsen.transform.SetParent(biome.transform);
+        var water = new GameObject("Water");
+        water.transform.SetParent(onsen.transform);
+        water.transform.position = at + Vector3.up * 0.5f;
+        water.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(6f, 1f, 6f)) };
+        water.AddComponent<MeshRenderer>();
+    }
+
+    [Fact]
+    public void SprintDistanceCountsHorizontalSprintingOnTheGround()
+    {
+        var world = new World();
+        var beach = new GameObject("Campfire Beach").AddComponent<Campfire>();
+        beach.transform.position = new Vector3(0f, 0f, -60f);
+        OpenShop(world, beach);
+        ContractOffer offer = Accept(world, SpecialTaskId.SprintDistance);
+        Assert.Equal(RouteRegion.Shore, offer.OriginRegion);
+        int before = Game.Shop.CoinBalance;
+        CharacterData data = world.Player.data;
+
+        void Move(Vector3 step, int frames)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                world.Player.transform.position += step;
+                Host.Step();
+            }
+        }
+
+        Move(Vector3.right * 2f, 20);
+        Assert.Equal(0f, offer.SpecialProgressFloat);
+        data.isSprinting = true;
+        Move(Vector3.right * 2f, 51);
+        Assert.InRange(offer.SpecialProgressFloat, 99.9f, 100.1f);
+        Move(Vector3.up * 2f, 10);
+        Move(Vector3.left * 10f, 3);
+        data.isGrounded = false;
+        Move(Vector3.left * 2f, 10);
+        Assert.InRange(offer.SpecialProgressFloat, 99.9f, 100.1f);
+        Assert.Equal(100, offer.Progress);
+
+        data.isGrounded = true;
+        Move(Vector3.forward * 4f, 101);
+        Assert.Equal(ContractState.Completed, offer.State);
+        Assert.Equal(before + 25, Game.Shop.CoinBalance);
+        Assert.Empty(Host.Exceptions);
+    }
+
+    [Fact]
+    public void NoFoodFailsForTheAccepterWhoEatsAndPaysAtTheNextShopOtherwise()
+    {
+        foreach (bool accepterEats in new[] { true, false })
+        {
+            var world = new World();
+            Character mate = PhotonNetwork.Instantiate("Character", new Vector3(3f, 0f, -6f), Quaternion.identity).GetComponent<Character>();
+            OpenShop(world, world.First);
+            ContractOffer offer = Accept(world, SpecialTaskId.NoFoodUntilNextShop);
+            Eat(mate, "Apple Berry Red");
+            Assert.False(offer.SpecialFailed);
+            if (accepterEats) Eat(world.Player, "Granola Bar");
+            Assert.Equal(accepterEats, offer.SpecialFailed);
+            int before = Game.Shop.CoinBalance;
+
+            world.Light(world.Second);
+            Host.StepSeconds(2f);
+            Assert.Equal(accepterEats ? ContractState.Active : ContractState.Completed, offer.State);
+            Assert.Equal(accepterEats ? before : before + 20, Game.Shop.CoinBalance);
+        }
+        Assert.Empty(Host.Exceptions);
+    }
+
+    [Fact]
+    public void GeyserWarmthNeedsAnAlpineGeyserAndCountsTimeInsideItsTrigger()
+    {
+        var world = new World();
+        OpenShop(world, world.Second);
+        Assert.False(Game.Shop.TryForceSpecialTaskForTest(SpecialTaskId.WarmByGeyser, out _, out _));
+
+        var alpine = new GameObject("Alpine").AddComponent<Biome>();
+        alpine.biomeType = Biome.BiomeType.Alpine;
+        new GameObject("Geyser Variant").AddComponent<BiomeVariant>().transform.SetParent(alpine.transform);
+        var geyser = new GameObject("Geyser");
+        geyser.transform.SetParent(alpine.transform);
+        geyser.transform.position = world.Second.transform.position + new Vector3(-30f, 1f, 0f);
+        var area = geyser.AddComponent<SphereCollider>();
+        area.radius = 3f;
+        area.isTrigger = true;
+        ContractOffer offer = Accept(world, SpecialTaskId.WarmByGeyser);
+        int before = Game.Shop.CoinBalance;
+
+        world.Player.transform.position = geyser.transform.position + new Vector3(5f, -1f, 0f);
+        Host.StepSeconds(2f);
+        Assert.Equal(0f, offer.SpecialProgressFloat);
+        world.Player.transform.position = geyser.transform.position + Vector3.down;
+        Host.StepSeconds(11f);
+        Assert.Equal(ContractState.Completed, offer.State);
+        Assert.Equal(before + 25, Game.Shop.CoinBalance);
+        Assert.Empty(Host.Exceptions);
+    }
+
+    [Fact]
+    public void RainClimbCountsOneUnbrokenClimbInTheRain()
+    {
+        var world = new World();
+        var zone = new GameObject("Rain Zone").AddComponent<WindChillZone>();
+        zone.windZoneBounds = new Bounds(new Vector3(-40f, 20f, 0f), new Vector3(20f, 40f, 20f));
+        zone.windActive = true;
+        var storm = new GameObject("Rain").AddComponent<StormVisual>();
+        storm.transform.SetParent(zone.transform);
+        OpenShop(world, world.First);
+        ContractOffer offer = Accept(world, SpecialTaskId.RainClimb);
+        world.Player.data.isClimbing = true;
+
+        void Climb(float x, float meters)
+        {
+            world.Player.transform.position = new Vector3(x, 0f, 0f);
+            for (int i = 0; i < meters; i++)
+            {
+                Host.Step();
+                world.Player.transform.position += Vector3.up;
+            }
+            Host.Step();
+        }
+
+        Climb(0f, 12f);
+        Assert.Equal(0, offer.Progress);
+        Climb(-40f, 6f);
+        Assert.Equal(6, offer.Progress);
+        world.Player.data.isClimbing = false;
+        Host.Step();
+        Assert.Equal(0, offer.Progress);
+        world.Player.data.isClimbing = true;
+        Climb(-40f, 10f);
+        Assert.Equal(ContractState.Completed, offer.State);
+        Assert.Empty(Host.Exceptions);
+    }
+}

@@ -155,7 +155,6 @@ namespace Photon.Pun
 
         public object[] InstantiationData { get; set; }
         public Player Owner => owner ?? PhotonNetwork.MasterClient;
-        public Player Controller => Owner;
         public bool IsMine => Owner == PhotonNetwork.LocalPlayer;
         public bool AmController => IsMine;
 

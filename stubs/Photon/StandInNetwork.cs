@@ -45,7 +45,6 @@ namespace StandIn
         }
 
         /// <summary>Gives a view to a player (null: to the room, i.e. whoever is master client).</summary>
-        public static void SetOwner(PhotonView view, Player owner) => view.owner = owner;
 
         private static void Clear()
         {

@@ -89,9 +89,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object =>
             Host.FindLive(typeof(T), inactive == FindObjectsInactive.Include).Cast<T>().ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
     }
 
     public class ScriptableObject : Object
@@ -160,16 +157,7 @@ namespace UnityEngine
             MethodInfo m = Host.FindMessage(GetType(), methodName);
             return m == null ? null : StartCoroutine((IEnumerator)m.Invoke(this, null));
         }
-        public void StopCoroutine(Coroutine routine) { routine?.Stop(); }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in coroutines.ToArray()) if (c.Root == routine) c.Stop();
-        }
-        public void StopAllCoroutines() { foreach (Coroutine c in coroutines.ToArray()) c.Stop(); }
-        public void Invoke(string methodName, float time) =>
-            StartCoroutine(Host.Delayed(time, () => Host.FindMessage(GetType(), methodName)?.Invoke(this, null)));
-        public void CancelInvoke() { }
-        public static void print(object message) => Debug.Log(message);
+        internal void StopAllCoroutines() { foreach (Coroutine c in coroutines.ToArray()) c.Stop(); }
     }
 
     public sealed class GameObject : Object
@@ -272,8 +260,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { this.handle = handle; }
         public bool IsValid() => handle != 0;
         public string name => handle != 0 ? "Level" : null;
-        public bool isLoaded => handle != 0;
-        public int buildIndex => handle != 0 ? 0 : -1;
         public GameObject[] GetRootGameObjects() =>
             Host.FindLive(typeof(Transform), true).Cast<Transform>().Where(t => t.parentRef == null).Select(t => t.go).ToArray();
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
@@ -286,14 +272,6 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         public static Scene GetActiveScene() => new(1);
-        public static int sceneCount => 1;
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
-        // The stand-in's host calls this when it builds a new level, as a scene load would.
-        public static void RaiseSceneLoaded() { sceneLoaded?.Invoke(new Scene(1), LoadSceneMode.Single); activeSceneChanged?.Invoke(new Scene(1), new Scene(1)); }
-        internal static void RaiseSceneUnloaded() => sceneUnloaded?.Invoke(new Scene(1));
     }
 
-    public enum LoadSceneMode { Single, Additive }
 }

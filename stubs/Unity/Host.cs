@@ -14,8 +14,6 @@ namespace StandIn
 {
     public static class Host
     {
-        internal enum Phase { Fixed, Update, EndOfFrame }
-
         private static readonly HashSet<Object> all = new(ReferenceEqualityComparer.Instance);
         private static readonly List<GameObject> gameObjects = new();
         internal static readonly Dictionary<string, Object> resources = new();
@@ -80,8 +78,7 @@ namespace StandIn
             Time.unscaledTime += FrameDeltaTime;
             Time.realtimeSinceStartup += FrameDeltaTime;
             Input.down.Clear();
-            Input.held.Clear();
-            foreach (KeyCode k in pressed) { Input.down.Add(k); Input.held.Add(k); }
+            Input.down.UnionWith(pressed);
             pressed.Clear();
 
             foreach (Behaviour b in LiveBehaviours())
@@ -96,12 +93,10 @@ namespace StandIn
                 fixedAccumulator -= Time.fixedDeltaTime;
                 Time.fixedTime += Time.fixedDeltaTime;
                 Broadcast("FixedUpdate");
-                RunCoroutines(Phase.Fixed);
             }
             Broadcast("Update");
-            RunCoroutines(Phase.Update);
+            RunCoroutines();
             Broadcast("LateUpdate");
-            RunCoroutines(Phase.EndOfFrame);
             ProcessDestroys();
         }
 
@@ -122,13 +117,13 @@ namespace StandIn
             return list;
         }
 
-        private static void RunCoroutines(Phase phase)
+        private static void RunCoroutines()
         {
             foreach (Coroutine c in coroutines.ToArray())
             {
                 if (c.done) continue;
                 if (!Object.Alive(c.owner) || !c.owner.gameObject.activeInHierarchy) { c.Stop(); continue; }
-                if (c.Ready(phase)) c.Advance();
+                if (c.Ready()) c.Advance();
             }
             coroutines.RemoveAll(c => c.done);
         }
@@ -266,12 +261,6 @@ namespace StandIn
             if (m == null) return null;
             try { return m.Invoke(target, null); }
             catch (TargetInvocationException e) { Report(e.InnerException ?? e); return null; }
-        }
-
-        internal static IEnumerator Delayed(float seconds, Action action)
-        {
-            yield return new WaitForSeconds(seconds);
-            action();
         }
 
         public static void Print(string line)

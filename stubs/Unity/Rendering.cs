@@ -51,7 +51,6 @@ namespace UnityEngine
     public class MaterialPropertyBlock
     {
         internal readonly PropertyStore store = new();
-        public bool isEmpty => store.values.Count == 0;
         public void Clear() => store.values = new();
         public void SetFloat(string name, float value) => store.Set(name, value);
         public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
@@ -102,7 +101,6 @@ namespace UnityEngine
         public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
         public void SetVector(string name, Vector4 value) => store.Set(name, value);
         public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
-        public Vector4 GetVector(string name) => store.values.TryGetValue(name, out object v) ? v is Vector4 w ? w : v is Color c ? c : default : default;
         public void SetTexture(string name, Texture value) => store.Set(name, value);
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
         public Texture GetTexture(string name) => store.Get<Texture>(name);
@@ -113,7 +111,6 @@ namespace UnityEngine
         public void SetTextureScale(string name, Vector2 value) => store.Set(name + "@scale", value);
         public Vector2 GetTextureScale(string name) => store.Get(name + "@scale", Vector2.one);
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords = keywords.Append(keyword).ToArray(); }
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     // Pixels live on the CPU side of every texture, so copies between textures are real.

@@ -23,9 +23,6 @@ namespace UnityEngine
         public override bool keepWaiting => Time.realtimeSinceStartup < until;
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -34,25 +31,10 @@ namespace UnityEngine
         public void Reset() { }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
         private readonly Stack<IEnumerator> stack = new();
-        internal IEnumerator Root { get; }
         internal object wait;
         internal float resumeAt;
         internal int yieldFrame;
@@ -61,7 +43,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            Root = routine;
             stack.Push(routine);
         }
 
@@ -95,16 +76,14 @@ namespace UnityEngine
             }
         }
 
-        internal bool Ready(Host.Phase phase)
+        internal bool Ready()
         {
-            if (done || Time.frameCount <= yieldFrame && phase != Host.Phase.EndOfFrame) return false;
+            if (done || Time.frameCount <= yieldFrame) return false;
             return wait switch
             {
-                WaitForEndOfFrame => phase == Host.Phase.EndOfFrame,
-                WaitForFixedUpdate => phase == Host.Phase.Fixed,
-                WaitForSeconds => phase == Host.Phase.Update && Time.time >= resumeAt - 1e-6f,
-                Coroutine c => phase == Host.Phase.Update && c.done,
-                _ => phase == Host.Phase.Update
+                WaitForSeconds => Time.time >= resumeAt - 1e-6f,
+                Coroutine c => c.done,
+                _ => true
             };
         }
     }
@@ -120,7 +99,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float timeSinceLevelLoad => time;
     }
 
     public enum KeyCode
@@ -136,27 +114,15 @@ namespace UnityEngine
 
     public static class Input
     {
-        internal static readonly HashSet<KeyCode> down = new(), held = new(), up = new();
+        internal static readonly HashSet<KeyCode> down = new();
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKey(KeyCode key) => held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
-        public static bool anyKeyDown => down.Count > 0;
-        public static Vector3 mousePosition { get; set; }
     }
 
     public static class Application
     {
         public static string persistentDataPath => Path.Combine(Host.RootFolder, "persistent");
-        public static string dataPath => Path.Combine(Host.RootFolder, "Game_Data");
         public static bool isPlaying => true;
-        public static bool isEditor => false;
         public static string version => "1.0";
-        public static string productName => "Game";
-        public static int targetFrameRate { get; set; } = -1;
-        public static event Action quitting;
-        internal static void Quit() => quitting?.Invoke();
     }
 
     public static class Resources
@@ -168,7 +134,6 @@ namespace UnityEngine
             Host.resources.Where(kv => kv.Key.StartsWith(path)).Select(kv => kv.Value).OfType<T>().ToArray();
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => FindObjectsOfTypeAll(typeof(T)).Cast<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Host.FindAll(type).ToArray();
-        public static void UnloadUnusedAssets() { }
     }
 
     public static class Debug
@@ -181,10 +146,5 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception e) => Host.Report(e);
         public static void LogException(Exception e, Object context) => Host.Report(e);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
-        public static void DrawLine(Vector3 a, Vector3 b, Color c = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c = default, float duration = 0f) { }
     }
 }

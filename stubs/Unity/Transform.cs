@@ -1,11 +1,10 @@
 // Stand-in for the engine's Transform and RectTransform: a parent/child hierarchy with position, rotation and scale.
-using System.Collections;
 using System.Collections.Generic;
 using StandIn;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentRef;
         internal List<Transform> children = new();
@@ -13,11 +12,9 @@ namespace UnityEngine
         private Quaternion localRot = Quaternion.identity;
         private Vector3 localScl = Vector3.one;
 
-        public Vector3 localPosition { get => localPos; set { localPos = value; hasChanged = true; } }
-        public Quaternion localRotation { get => localRot; set { localRot = value.normalized; hasChanged = true; } }
-        public Vector3 localScale { get => localScl; set { localScl = value; hasChanged = true; } }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-        public bool hasChanged { get; set; }
+        public Vector3 localPosition { get => localPos; set => localPos = value; }
+        public Quaternion localRotation { get => localRot; set => localRot = value.normalized; }
+        public Vector3 localScale { get => localScl; set => localScl = value; }
 
         public Vector3 position
         {
@@ -39,14 +36,9 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => Vector3.Scale(Inverse(lossyScale), Quaternion.Inverse(rotation) * (p - position));
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
-        public Vector3 InverseTransformVector(Vector3 v) => Vector3.Scale(Inverse(lossyScale), Quaternion.Inverse(rotation) * v);
         private static Vector3 Inverse(Vector3 s) => new(s.x == 0 ? 0 : 1 / s.x, s.y == 0 ? 0 : 1 / s.y, s.z == 0 ? 0 : 1 / s.z);
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
@@ -58,19 +50,11 @@ namespace UnityEngine
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle, Space space = Space.Self) =>
             rotation = space == Space.Self ? rotation * Quaternion.AngleAxis(angle, axis) : Quaternion.AngleAxis(angle, axis) * rotation;
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void Translate(Vector3 t, Space space = Space.Self) => position += space == Space.Self ? TransformDirection(t) : t;
 
         public Transform parent { get => parentRef; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.parentRef != null) t = t.parentRef; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentRef == null ? 0 : parentRef.children.IndexOf(this);
         public void SetSiblingIndex(int index)
         {
             if (parentRef == null) return;
@@ -78,7 +62,6 @@ namespace UnityEngine
             parentRef.children.Insert(System.Math.Clamp(index, 0, parentRef.children.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parentRef) if (t == p) return true; return false; }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -99,7 +82,6 @@ namespace UnityEngine
             }
             Host.RefreshTree(go);
         }
-        public void DetachChildren() { foreach (Transform c in children.ToArray()) c.SetParent(null, true); }
 
         // A name finds a direct child; "a/b" walks down through direct children.
         public Transform Find(string path)
@@ -114,8 +96,6 @@ namespace UnityEngine
             }
             return t;
         }
-
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         internal void CopyLocal(Transform from)
         {
@@ -148,7 +128,6 @@ namespace UnityEngine
             get => localPosition;
             set => localPosition = new Vector3(value.x, value.y, localPosition.z);
         }
-        public Vector3 anchoredPosition3D { get => localPosition; set => localPosition = value; }
         public Vector2 offsetMin
         {
             get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
@@ -178,15 +157,5 @@ namespace UnityEngine
                 return new Rect(-Vector2.Scale(size, pivot), size);
             }
         }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 parentSize = parentRef is RectTransform p ? p.rect.size : Vector2.zero;
-            Vector2 s = sizeDelta;
-            int i = (int)axis;
-            s[i] = size - parentSize[i] * (anchorMax[i] - anchorMin[i]);
-            sizeDelta = s;
-        }
-
-        public enum Axis { Horizontal, Vertical }
     }
 }

@@ -125,7 +125,6 @@ namespace TMPro
             return new Vector2(longest * fontSize * GlyphWidth, lines.Length * fontSize);
         }
         public float preferredWidth => GetPreferredValues(content).x;
-        public float preferredHeight => GetPreferredValues(content).y;
 
         public TMP_TextInfo textInfo => info ??= Layout();
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => info = Layout();

@@ -102,19 +102,18 @@ public class BlindBoxTests
         var world = new World();
         typeof(ContractShopManager).GetField("random", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Game.Shop, new FirstRoll(roll));
         typeof(ContractShopManager).GetField("coins", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Game.Shop, 100);
-        world.Light(world.First);
-        Host.StepSeconds(3f);
+        Acts.Open(world, world.First);
         return world;
     }
 
     private static List<(Item Item, JToken State)> Boxes() => Game.State()["displays"]
-        .Select(d => (Item: PhotonView.Find((int)d["view"])?.GetComponent<Item>(), State: d))
+        .Select(d => (Item: Acts.ItemOf(d), State: d))
         .Where(b => GiftItemRegistry.IsGift(b.Item)).ToList();
 
     // Two pings buy the display; the bought box ends up in hand.
     private static Item Buy(World world, Item display)
     {
-        ShopActs.Ping(world, display, 2);
+        Acts.PingTwice(world.Player, display);
         Item held = world.Player.data.currentItem;
         Assert.True(GiftItemRegistry.IsGift(held));
         return held;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Photon.Pun;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -15,9 +14,8 @@ public class BurnTests
     [Fact]
     public void ACompletedContractsPageBurnsAndIsDestroyedAtTheEndOfTheBurn()
     {
-        var (world, page, keeper) = SettlementPage();
-        Deliver(world, keeper);
-        Host.Step(2);
+        var (world, page) = SettlementPage();
+        Acts.Stash(world.Player, frames: 2);
         Assert.True(page.GetComponent<PaperBurnDissolveEffect>().IsBurning);
 
         Host.StepSeconds(PaperBurnDissolveEffect.Duration + 0.2f);
@@ -28,12 +26,11 @@ public class BurnTests
     [Fact]
     public void AGoldBurnFreezesThePageAndDissolvesItOverTheBurn()
     {
-        var (world, page, keeper) = SettlementPage();
+        var (world, page) = SettlementPage();
         var drawn = new Texture2D(4, 4);
         drawn.SetPixels(Enumerable.Repeat(Color.red, 16).ToArray());
         Graphics.Blit(drawn, (RenderTexture)page.currentRenderTexture);
-        Deliver(world, keeper);
-        Host.Step(2);
+        Acts.Stash(world.Player, frames: 2);
 
         Material burn = Newest<Material>("BingBong Paper Burn Texture Processor");
         Assert.Equal(Color.red, PixelOf(Newest<RenderTexture>("BingBong Frozen Guidebook Page")));
@@ -56,11 +53,11 @@ public class BurnTests
     [Fact]
     public void HoveringAnActivePageLightsAFlameAndAForfeitFlaresItBeforeTheBurn()
     {
-        var (world, page, _) = SettlementPage();
+        var (world, page) = SettlementPage();
         Material[] pageMaterials = page.pageRenderers.Skip(2).SelectMany(r => r.sharedMaterials).ToArray();
         int[] queues = pageMaterials.Select(m => m.renderQueue).ToArray();
 
-        Look(page);
+        Acts.Look(page);
         Host.StepSeconds(0.3f);
         MeshRenderer flame = page.GetComponentsInChildren<MeshRenderer>(true).Single(r => r.name == "BingBong Cartoon Edge Fire");
         Assert.True(flame.enabled);
@@ -69,15 +66,15 @@ public class BurnTests
         pageMaterials = page.pageRenderers.Skip(2).SelectMany(r => r.sharedMaterials).ToArray();
         Assert.All(pageMaterials, m => Assert.Equal(3999, m.renderQueue));
 
-        Look(null);
+        Acts.Look(null);
         Host.StepSeconds(0.4f);
         Assert.False(flame.enabled);
         Assert.Equal(queues, pageMaterials.Select(m => m.renderQueue));
 
-        Look(page);
+        Acts.Look(page);
         Host.StepSeconds(0.3f);
         int balance = (int)Game.State()["balance"];
-        ShopActs.Ping(world, page, 2);
+        Acts.PingTwice(world.Player, page, frames: 30);
         Material burn = Newest<Material>("BingBong Paper Burn Texture Processor");
         Assert.Equal(Forfeit, burn.GetColor("_BurnColor"));
         Assert.Equal(1f, burn.GetFloat("_ForfeitStyle"));
@@ -99,10 +96,8 @@ public class BurnTests
     [Fact]
     public void DisplaysGetOutlineCopiesInTheirStatesColour()
     {
-        var world = new World();
-        world.Light(world.First);
-        Host.StepSeconds(3f);
-        var displays = Game.State()["displays"].Select(d => (Item: PhotonView.Find((int)d["view"]).GetComponent<Item>(), Offer: (int)d["contract"] >= 0)).ToList();
+        Acts.OpenShop();
+        var displays = Game.State()["displays"].Select(d => (Item: Acts.ItemOf(d), Offer: (int)d["contract"] >= 0)).ToList();
         var offers = displays.Where(d => d.Offer).Select(d => Outlines(d.Item).ToList()).ToList();
         Assert.Equal(3, offers.Count);
         Assert.All(offers, Assert.NotEmpty);
@@ -114,18 +109,15 @@ public class BurnTests
 
         Item product = displays.First(d => !d.Offer && !GiftItemRegistry.IsGift(d.Item)).Item;
         Assert.Empty(Outlines(product));
-        Look(product);
-        Host.Step(2);
+        Acts.Look(product);
         MeshRenderer outline = Outlines(product).Single();
         Assert.True(outline.enabled);
         Assert.Same(DisplayHighlightResources.HoverMaterial, outline.sharedMaterial);
         Assert.Equal(product.GetComponentInChildren<MeshFilter>().sharedMesh, outline.GetComponent<MeshFilter>().sharedMesh);
-        Look(null);
-        Host.Step(2);
+        Acts.Look(null);
         Assert.False(outline.enabled);
 
-        Look(product);
-        Host.Step(2);
+        Acts.Look(product);
         Object.Destroy(product.GetComponentInChildren<MeshRenderer>());
         Host.Step(2);
         Assert.True(outline == null);
@@ -136,18 +128,11 @@ public class BurnTests
     public void TheHelicopterTicketAtTheGreedyPeakShopGetsTheTicketOutline()
     {
         // A Greedy run (display ascent 8) whose party reaches the last progress point, in the Peak.
-        var world = new World(startRun: false);
-        world.StartRun(GreedyAscentRegistry.DisplayAscentIndex);
-        var progress = new GameObject("Mountain Progress").AddComponent<MountainProgressHandler>();
-        var summit = new GameObject("Summit").transform;
-        summit.position = new Vector3(0f, 0f, -150f);
-        progress.progressPoints = new[] { new MountainProgressHandler.ProgressPoint { transform = summit, biome = Biome.BiomeType.Peak } };
-        progress.TriggerReached(progress.progressPoints[0], true);
-        Host.StepSeconds(3f);
+        new World(startRun: false).StartRun(GreedyAscentRegistry.DisplayAscentIndex);
+        Acts.ReachPeak();
 
-        var ticket = (Guidebook)PhotonView.Find((int)Game.State()["displays"].Single(d => (int)d["special"] == 1)["view"]).GetComponent<Item>();
-        Look(ticket);
-        Host.Step(2);
+        var ticket = (Guidebook)Acts.ItemOf(Game.State()["displays"].Single(d => (int)d["special"] == 1));
+        Acts.Look(ticket);
         Assert.Equal(ticket.pageRenderers.Length, Outlines(ticket).Count());
         Assert.All(Outlines(ticket), o =>
         {
@@ -158,34 +143,14 @@ public class BurnTests
     }
 
     // A transport contract accepted at the first shop; at the second its page waits to be settled.
-    private static (World, Guidebook, Character) SettlementPage()
+    private static (World, Guidebook) SettlementPage()
     {
-        var world = new World();
-        world.Light(world.First);
-        Host.StepSeconds(3f);
-        int transport = (int)Game.State()["contracts"].First(c => (int)c["kind"] == (int)ContractKind.Transport)["id"];
-        ShopActs.Ping(world, Display(transport), 2);
+        World world = Acts.OpenShop();
+        int transport = (int)Game.State()["contracts"].First(c => Acts.Is(c, ContractKind.Transport))["id"];
+        Acts.PingTwice(world.Player, Acts.Display(transport));
         world.Light(world.Second);
         Host.StepSeconds(3f);
-        return (world, (Guidebook)Display(transport), PhotonView.Find((int)Game.State()["keeper"]).GetComponent<Character>());
-    }
-
-    // The carrier hands the held cargo into the keeper's bag.
-    private static void Deliver(World world, Character keeper)
-    {
-        world.Player.transform.position = keeper.transform.position + Vector3.right * 2f;
-        keeper.refs.backpackHandler.StashInBackpack(world.Player, 0);
-    }
-
-    private static Item Display(int contract) =>
-        PhotonView.Find((int)Game.State()["displays"].Single(d => (int)d["contract"] == contract)["view"]).GetComponent<Item>();
-
-    // The camera looks down at the item from just above it, or up at the empty sky.
-    private static void Look(Item item)
-    {
-        Transform camera = MainCamera.instance.transform;
-        camera.position = item == null ? new Vector3(0f, 50f, 0f) : item.GetComponentInChildren<Collider>().bounds.center + Vector3.up * 2f;
-        camera.rotation = Quaternion.LookRotation(item == null ? Vector3.up : Vector3.down, Vector3.forward);
+        return (world, (Guidebook)Acts.Display(transport));
     }
 
     private static IEnumerable<MeshRenderer> Outlines(Item item) =>
@@ -208,17 +173,5 @@ public class BurnTests
         read.ReadPixels(new Rect(0, 0, texture.width, texture.height), 0, 0);
         RenderTexture.active = null;
         return read.GetPixel(1, 1);
-    }
-}
-
-internal static class ShopActs
-{
-    /// <summary>The player walks up to a shop display and pings it as many times as asked.</summary>
-    internal static void Ping(World world, Item display, int times)
-    {
-        world.Player.transform.position = new Vector3(display.transform.position.x + 2f, 0f, display.transform.position.z);
-        for (int i = 0; i < times; i++)
-            world.Player.photonView.RPC("ReceivePoint_Rpc", RpcTarget.All, display.transform.position, Vector3.up);
-        Host.StepSeconds(0.5f);
     }
 }

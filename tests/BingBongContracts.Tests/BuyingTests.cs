@@ -14,40 +14,21 @@ public class BuyingTests
     private static JToken[] Products() => Game.State()["displays"]
         .Where(d => (bool)d["product"] && (int)d["container"] >= 0).OrderBy(d => (int)d["price"]).ToArray();
 
-    private static Item ItemOf(JToken display) => PhotonView.Find((int)display["view"])?.GetComponent<Item>();
-
-    /// <summary>The player pings the display from a given distance, as PointPinger's RPC delivers a ping.</summary>
-    private static void Ping(Character player, Item display, float distance = 2f)
-    {
-        Trade.StandAt(player, display.transform.position, distance);
-        player.photonView.RPC("ReceivePoint_Rpc", RpcTarget.All, display.transform.position, Vector3.up);
-        Host.Step();
-    }
-
-    private static void PingTwice(Character player, Item display, float distance = 2f)
-    {
-        Ping(player, display, distance);
-        Ping(player, display, distance);
-        Host.Step(3);
-    }
-
     [Fact]
     public void TwoPingsBuyADisplayAndTakeItsPrice()
     {
-        var world = Trade.OpenShop();
-        Trade.Sell(world.Player, "ScoutEffigy", "Amulet_Healing"); // 30 + 27
+        var world = Acts.OpenShop();
+        Acts.Sell(world.Player, "ScoutEffigy", "Amulet_Healing"); // 30 + 27
         JToken product = Products()[0];
         int price = (int)product["price"], serial = Game.Shop.CoinChangeSerial;
-        Item display = ItemOf(product);
+        Item display = Acts.ItemOf(product);
         string name = display.name.Replace("(Clone)", "");
         System.Guid guid = display.data.guid;
         Network.Sent.Clear();
 
         // PointPinger.Update aims the ping at the display the camera looks down at.
-        Trade.StandAt(world.Player, display.transform.position, 2f);
-        Transform camera = MainCamera.instance.transform;
-        camera.position = display.transform.position + Vector3.up;
-        camera.rotation = Quaternion.LookRotation(Vector3.down, Vector3.forward);
+        Acts.StandAt(world.Player, display.transform.position);
+        Acts.Look(display);
         for (int i = 0; i < 2; i++)
         {
             world.Player.input.pingWasPressed = true;
@@ -61,49 +42,49 @@ public class BuyingTests
         Assert.True(display == null);
         Assert.Equal(name, world.Player.player.GetItemSlot(0).prefab?.name);
         Assert.Equal(guid, world.Player.player.GetItemSlot(0).data.guid); // the display's data goes with it
-        Assert.Contains("A_Scout_Emote_ThumbsUp", Trade.Emotes(Trade.Keeper));
+        Assert.Contains("A_Scout_Emote_ThumbsUp", Acts.Emotes(Acts.Keeper));
         Assert.Empty(Host.Exceptions);
     }
 
     [Fact]
     public void WithTooFewCoinsNothingIsBoughtAndTheKeeperSaysNo()
     {
-        var world = Trade.OpenShop();
-        Item display = ItemOf(Products()[0]);
+        var world = Acts.OpenShop();
+        Item display = Acts.ItemOf(Products()[0]);
         Network.Sent.Clear();
 
-        PingTwice(world.Player, display);
+        Acts.PingTwice(world.Player, display);
 
         Assert.Equal(0, Game.Shop.CoinBalance);
         Assert.True(display != null);
         Assert.True(world.Player.player.itemSlots.All(slot => slot.IsEmpty()));
-        Assert.Contains("A_Scout_Emote_Nono", Trade.Emotes(Trade.Keeper));
-        Assert.DoesNotContain("A_Scout_Emote_ThumbsUp", Trade.Emotes(Trade.Keeper));
+        Assert.Contains("A_Scout_Emote_Nono", Acts.Emotes(Acts.Keeper));
+        Assert.DoesNotContain("A_Scout_Emote_ThumbsUp", Acts.Emotes(Acts.Keeper));
         Assert.Empty(Host.Exceptions);
     }
 
     [Fact]
     public void OnePingTwoFromTooFarOrTwoTooFarApartBuyNothing()
     {
-        var world = Trade.OpenShop();
-        Trade.Sell(world.Player, "ScoutEffigy");
-        Item display = ItemOf(Products()[0]);
+        var world = Acts.OpenShop();
+        Acts.Sell(world.Player, "ScoutEffigy");
+        Item display = Acts.ItemOf(Products()[0]);
 
-        Ping(world.Player, display);
+        Acts.Ping(world.Player, display.transform.position);
         Host.StepSeconds(1f);
         Assert.Equal(30, Game.Shop.CoinBalance);
 
-        PingTwice(world.Player, display, 7.5f);
+        Acts.PingTwice(world.Player, display, 7.5f);
         Assert.Equal(30, Game.Shop.CoinBalance);
 
-        Ping(world.Player, display);
+        Acts.Ping(world.Player, display.transform.position);
         Host.StepSeconds(4.2f);
-        Ping(world.Player, display);
+        Acts.Ping(world.Player, display.transform.position);
         Assert.Equal(30, Game.Shop.CoinBalance);
         Assert.True(display != null);
 
         // The late ping armed a fresh selection, so one more ping buys.
-        Ping(world.Player, display);
+        Acts.Ping(world.Player, display.transform.position);
         Assert.True(Game.Shop.CoinBalance < 30);
         Assert.Empty(Host.Exceptions);
     }
@@ -111,14 +92,14 @@ public class BuyingTests
     [Fact]
     public void TwoProductsBoughtOneAfterTheOtherEachCostTheirOwnPrice()
     {
-        var world = Trade.OpenShop();
-        Trade.Sell(world.Player, "ScoutEffigy", "Amulet_Healing", "Amulet_Clone"); // 30 + 27 + 27
+        var world = Acts.OpenShop();
+        Acts.Sell(world.Player, "ScoutEffigy", "Amulet_Healing", "Amulet_Clone"); // 30 + 27 + 27
         JToken[] products = Products();
         JToken first = products[0], second = products.First(d => (int)d["price"] != (int)first["price"]);
 
-        PingTwice(world.Player, ItemOf(first));
+        Acts.PingTwice(world.Player, Acts.ItemOf(first));
         Assert.Equal(84 - (int)first["price"], Game.Shop.CoinBalance);
-        PingTwice(world.Player, ItemOf(second));
+        Acts.PingTwice(world.Player, Acts.ItemOf(second));
         Assert.Equal(84 - (int)first["price"] - (int)second["price"], Game.Shop.CoinBalance);
         Assert.Equal(-(int)second["price"], Game.Shop.LastCoinChangeAmount);
         Assert.Equal(2, world.Player.player.itemSlots.Count(slot => !slot.IsEmpty()));
@@ -128,8 +109,8 @@ public class BuyingTests
     [Fact]
     public void ATeamWithTheGreedySashPaysTheDiscountedPrice()
     {
-        var world = Trade.OpenShop();
-        Trade.Sell(world.Player, "ScoutEffigy", "Amulet_Healing");
+        var world = Acts.OpenShop();
+        Acts.Sell(world.Player, "ScoutEffigy", "Amulet_Healing");
         JToken product = Products().Last(d => (int)d["price"] <= 57);
         int price = (int)product["price"], discounted = System.Math.Max(1, price * 90 / 100);
         var players = GameHandler.GetService<PersistentPlayerDataService>();
@@ -142,7 +123,7 @@ public class BuyingTests
             Assert.Equal(discounted, (int)shown["price"]);
             Assert.True((bool)shown["discounted"]);
 
-            PingTwice(world.Player, ItemOf(product));
+            Acts.PingTwice(world.Player, Acts.ItemOf(product));
             Assert.Equal(57 - discounted, Game.Shop.CoinBalance);
         }
         finally
@@ -156,29 +137,22 @@ public class BuyingTests
     public void ThePeakShopPutsABoughtProductBackAtItsPrice()
     {
         var world = new World();
-        var marker = new GameObject("Summit").transform;
-        marker.position = new Vector3(60f, 0f, 40f);
-        var progress = new GameObject("Progress").AddComponent<MountainProgressHandler>();
-        var summit = new MountainProgressHandler.ProgressPoint { transform = marker, biome = Biome.BiomeType.Peak };
-        progress.progressPoints = new[] { summit };
-        Host.StepSeconds(2.1f); // the plug-in ignores progress triggers in the first two seconds after load
-        progress.TriggerReached(summit, true);
-        Host.StepSeconds(3f);
-        Trade.Sell(world.Player, "ScoutEffigy", "Amulet_Healing", "Amulet_Clone");
+        Acts.ReachPeak();
+        Acts.Sell(world.Player, "ScoutEffigy", "Amulet_Healing", "Amulet_Clone");
         JToken product = Products()[0];
-        Item display = ItemOf(product);
+        Item display = Acts.ItemOf(product);
         Vector3 spot = display.transform.position;
         string name = display.name;
 
-        PingTwice(world.Player, display);
+        Acts.PingTwice(world.Player, display);
         Host.StepSeconds(0.5f);
 
         Assert.Equal(84 - (int)product["price"], Game.Shop.CoinBalance);
-        JToken relisted = Game.State()["displays"].Single(d => (bool)d["product"] && ItemOf(d) is { } item
+        JToken relisted = Game.State()["displays"].Single(d => (bool)d["product"] && Acts.ItemOf(d) is { } item
             && Vector3.Distance(item.transform.position, spot) < 0.01f);
         Assert.NotEqual((int)product["view"], (int)relisted["view"]);
         Assert.Equal((int)product["price"], (int)relisted["price"]);
-        Assert.Equal(name, ItemOf(relisted).name);
+        Assert.Equal(name, Acts.ItemOf(relisted).name);
         Assert.Empty(Host.Exceptions);
     }
 }

@@ -9,53 +9,8 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using Zorro.Core;
 
 namespace BingBongContracts.Tests;
-
-/// <summary>The player's acts that the HUD and keeper tests share, made as the game makes them.</summary>
-internal static class HudKeeperActs
-{
-    internal static Character Keeper() => Object.FindFirstObjectByType<ShopBackpackInventory>().GetComponent<Character>();
-
-    internal static Transform Display(System.Func<JToken, bool> match) =>
-        PhotonView.Find((int)Game.State()["displays"].First(match)["view"]).transform;
-
-    internal static void StandBeside(World world, Vector3 spot) =>
-        world.Player.transform.position = new Vector3(spot.x + 2f, 0f, spot.z);
-
-    /// <summary>The player takes an item into a hand slot and stashes it into the keeper's backpack.</summary>
-    internal static void Sell(World world, string prefabName)
-    {
-        Character keeper = Keeper();
-        Assert.True(ItemDatabase.TryGetItem(prefabName, out Item prefab));
-        Assert.True(world.Player.player.AddItem(prefab.itemID, null, out byte slot));
-        world.Player.refs.items.EquipSlot(Optionable<byte>.Some(slot));
-        StandBeside(world, keeper.transform.position);
-        keeper.refs.backpackHandler.StashInBackpack(world.Player, 0);
-        Host.Step();
-    }
-
-    /// <summary>Two pings on the same display item, as PointPinger sends them.</summary>
-    internal static void PingTwice(World world, Transform item)
-    {
-        StandBeside(world, item.position);
-        for (int i = 0; i < 2; i++)
-        {
-            world.Player.photonView.RPC("ReceivePoint_Rpc", RpcTarget.All, item.position, Vector3.up);
-            Host.Step();
-        }
-        Host.Step(2);
-    }
-
-    internal static void LookAt(Transform item)
-    {
-        Transform camera = MainCamera.instance.transform;
-        camera.position = item.position + new Vector3(1.5f, 0.3f, 0f);
-        camera.rotation = Quaternion.LookRotation(item.position - camera.position);
-        Host.Step(2);
-    }
-}
 
 [Collection("host")]
 public class HudTests
@@ -73,22 +28,14 @@ public class HudTests
 
     private static GameObject Tasks(AscentUI ui) => ui.transform.Find("BingBong Tasks").gameObject;
 
-    private static World OpenShop()
-    {
-        var world = new World();
-        world.Light(world.First);
-        Host.StepSeconds(3f);
-        return world;
-    }
-
     [Fact]
     public void ASaleUpdatesTheCoinHudTextAndNotice()
     {
-        World world = OpenShop();
+        World world = Acts.OpenShop();
         AscentUI ui = NewAscentUi();
         Assert.Equal("000", Text(ui, "BingBong Currency/Balance").text);
 
-        HudKeeperActs.Sell(world, "Ancient Idol");
+        Acts.Sell(world.Player, "Ancient Idol");
 
         int coins = Game.Shop.CoinBalance;
         Assert.True(coins > 0);
@@ -105,10 +52,10 @@ public class HudTests
     [Fact]
     public void TheToggleKeyHidesAndShowsTheTaskHud()
     {
-        World world = OpenShop();
+        World world = Acts.OpenShop();
         AscentUI ui = NewAscentUi();
         Assert.False(Tasks(ui).activeSelf);
-        HudKeeperActs.PingTwice(world, HudKeeperActs.Display(d => (int)d["contract"] > 0));
+        Acts.PingTwice(world.Player, Acts.Display(d => (int)d["contract"] > 0));
         Assert.True(Tasks(ui).activeSelf);
 
         Host.Press(KeyCode.J);
@@ -125,10 +72,11 @@ public class HudTests
     [Fact]
     public void CoinNoticesFadeAndShowPurchasesAndRedPenalties()
     {
-        World world = OpenShop();
+        World world = Acts.OpenShop();
         AscentUI ui = NewAscentUi();
         TextMeshProUGUI notice = Text(ui, "BingBong Currency/Balance Change");
-        HudKeeperActs.Sell(world, "Ancient Idol");
+        Acts.Pick(world.Player, "Ancient Idol");
+        Acts.Stash(world.Player, frames: 1);
         Assert.Equal(0f, notice.color.a);
         Host.StepSeconds(1f);
         Assert.Equal(1f, notice.color.a);
@@ -137,18 +85,18 @@ public class HudTests
 
         int coins = Game.Shop.CoinBalance;
         JToken product = Game.State()["displays"].First(d => (bool)d["product"] && (int)d["price"] <= coins);
-        HudKeeperActs.PingTwice(world, PhotonView.Find((int)product["view"]).transform);
+        Acts.PingTwice(world.Player, Acts.ItemOf(product));
         Assert.Equal(coins - (int)product["price"], Game.Shop.CoinBalance);
         Assert.Equal("-" + product["price"], notice.text);
         Assert.Equal((Color.white.r, Color.white.g), (notice.color.r, notice.color.g));
 
         // A forfeit at the next shop is a penalty, shown in red.
-        HudKeeperActs.PingTwice(world, HudKeeperActs.Display(d => (int)d["contract"] > 0));
+        Acts.PingTwice(world.Player, Acts.Display(d => (int)d["contract"] > 0));
         world.Light(world.Second);
         Host.StepSeconds(1f);
         ContractOffer accepted = Game.Shop.ContractOffers.Single(o => o.State == ContractState.Active);
         coins = Game.Shop.CoinBalance;
-        HudKeeperActs.PingTwice(world, HudKeeperActs.Display(d => (int)d["contract"] == accepted.Id));
+        Acts.PingTwice(world.Player, Acts.Display(accepted.Id));
         Assert.Equal(ContractState.Defaulted, accepted.State);
         Assert.Equal(coins - accepted.Penalty, Game.Shop.CoinBalance);
         Assert.Equal("-" + accepted.Penalty, notice.text);
@@ -177,18 +125,18 @@ public class HudTests
     [Fact]
     public void TheTaskHudListsActiveThenCompletedContractsWithProgress()
     {
-        World world = OpenShop();
+        World world = Acts.OpenShop();
         AscentUI ui = NewAscentUi();
         ContractOffer collection = Game.Shop.ContractOffers.First(o => o.Kind == ContractKind.Collection);
         ContractOffer transport = Game.Shop.ContractOffers.First(o => o.Kind == ContractKind.Transport);
-        HudKeeperActs.PingTwice(world, HudKeeperActs.Display(d => (int)d["contract"] == collection.Id));
+        Acts.PingTwice(world.Player, Acts.Display(collection.Id));
         Host.Step();
         Assert.Equal("0 / " + collection.RequiredCount, Text(ui, "BingBong Tasks/Task 1/Progress").text);
         // A family offer takes one of each of its colours, a single target its count.
         foreach (Item target in collection.CollectionTargets.Count > 1 ? collection.CollectionTargets.ToList() : Enumerable.Repeat(collection.TargetItem, collection.RequiredCount))
-            HudKeeperActs.Sell(world, target.gameObject.name);
+            Acts.Sell(world.Player, target.gameObject.name);
         Assert.Equal(ContractState.Completed, collection.State);
-        HudKeeperActs.PingTwice(world, HudKeeperActs.Display(d => (int)d["contract"] == transport.Id));
+        Acts.PingTwice(world.Player, Acts.Display(transport.Id));
         Host.Step();
 
         Assert.Equal(LocalizedText.GetText(Plugin.ContractsHudLocalizationKey), Text(ui, "BingBong Tasks/Header").text);
@@ -207,9 +155,9 @@ public class HudTests
     [Fact]
     public void AToggleKeySetInTheConfigFileReplacesJAtTheNextStart()
     {
-        World world = OpenShop();
+        World world = Acts.OpenShop();
         AscentUI ui = NewAscentUi();
-        HudKeeperActs.PingTwice(world, HudKeeperActs.Display(d => (int)d["contract"] > 0));
+        Acts.PingTwice(world.Player, Acts.Display(d => (int)d["contract"] > 0));
         string path = Path.Combine(Paths.ConfigPath, Plugin.PluginGuid + ".cfg");
         string saved = File.ReadAllText(path);
         Assert.Contains($"[{ToggleKey[0]}]", saved);
@@ -247,15 +195,15 @@ public class HudTests
     [Fact]
     public void LookingAtADisplayShowsItsPriceAndLookingAtAnAcceptedPageOffersTheForfeit()
     {
-        World world = OpenShop();
+        World world = Acts.OpenShop();
         GUIManager gui = GUIManager.instance;
         JToken listed = Game.State()["displays"].First(d => (bool)d["product"] && (int)d["price"] >= 10);
-        Transform item = PhotonView.Find((int)listed["view"]).transform;
-        HudKeeperActs.StandBeside(world, item.position);
-        HudKeeperActs.LookAt(item);
+        Item item = Acts.ItemOf(listed);
+        Acts.StandAt(world.Player, item.transform.position);
+        Acts.Look(item);
         Image coin = gui.interactNameText.transform.Find("BingBong Value Coin").GetComponent<Image>();
         Assert.True(gui.interactName.activeSelf);
-        Assert.Contains(item.GetComponent<Item>().GetItemName() + "<line-height", gui.interactNameText.text);
+        Assert.Contains(item.GetItemName() + "<line-height", gui.interactNameText.text);
         Assert.Contains($"<size=140%>{listed["price"]}</size>", gui.interactNameText.text);
         Assert.True(coin.gameObject.activeSelf);
         Assert.Same(BingBongUiResources.CoinSprite, coin.sprite);
@@ -282,16 +230,16 @@ public class HudTests
 
         // An accepted contract stands as an open page at the next shop: verb and count, and the forfeit prompt.
         ContractOffer offer = Game.Shop.ContractOffers.First();
-        HudKeeperActs.PingTwice(world, HudKeeperActs.Display(d => (int)d["contract"] == offer.Id));
+        Acts.PingTwice(world.Player, Acts.Display(offer.Id));
         world.Light(world.Second);
         Host.StepSeconds(1f);
-        Transform page = HudKeeperActs.Display(d => (int)d["contract"] == offer.Id);
+        Item page = Acts.Display(offer.Id);
         string verb = offer.Kind == ContractKind.Transport ? "TRANSPORT" : "COLLECT";
         var texts = page.GetComponent<BingBongContractPageVisual>().GetComponentsInChildren<TextMeshProUGUI>(true);
         Assert.Equal(2, texts.Count(t => t.name == "Task Type" && t.text == verb));
         Assert.Equal(2, texts.Count(t => t.name == "Quantity" && t.text == "× " + offer.RequiredCount));
-        HudKeeperActs.StandBeside(world, page.position);
-        HudKeeperActs.LookAt(page);
+        Acts.StandAt(world.Player, page.transform.position);
+        Acts.Look(page);
         Assert.StartsWith("<align=center>FORFEIT<line-height=215%>\n</line-height>" + ContractShopManager.GetContractDisplayText(offer), gui.interactNameText.text);
         Assert.Contains($">{offer.Penalty}</color>", gui.interactNameText.text);
         Assert.Empty(Host.Exceptions);

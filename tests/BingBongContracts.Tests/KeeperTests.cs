@@ -42,16 +42,13 @@ public class KeeperTests
             appearance.Variant == NpcVariant.RandomSkeleton, appearance.Variant == NpcVariant.MushroomZombie);
     }
 
-    private static string[] Emotes(Character keeper) => Network.Sent
-        .Where(r => r.ViewId == keeper.photonView.ViewID && r.Method == "RPCA_PlayRemove").Select(r => (string)r.Args[0]).ToArray();
-
     /// <summary>Steps until the keeper plays its next emote; gives it and the seconds waited.</summary>
     private static (string Emote, float After) NextEmote(Character keeper)
     {
-        int before = Emotes(keeper).Length;
+        int before = Acts.Emotes(keeper).Length;
         float start = Time.time;
-        Assert.True(Host.StepUntil(() => Emotes(keeper).Length > before, 20 * 60));
-        return (Emotes(keeper).Last(), Time.time - start);
+        Assert.True(Host.StepUntil(() => Acts.Emotes(keeper).Length > before, 20 * 60));
+        return (Acts.Emotes(keeper).Last(), Time.time - start);
     }
 
     [Fact]
@@ -132,7 +129,7 @@ public class KeeperTests
     {
         var world = new World();
         world.Light(world.First);
-        Character keeper = HudKeeperActs.Keeper();
+        Character keeper = Acts.Keeper;
         Vector3 anchored = keeper.Center;
 
         keeper.refs.ragdoll.MoveAllRigsInDirection(new Vector3(1.5f, 0.5f, -1f));
@@ -149,8 +146,8 @@ public class KeeperTests
     {
         var world = new World();
         world.Light(world.First);
-        Character keeper = HudKeeperActs.Keeper();
-        HudKeeperActs.StandBeside(world, keeper.transform.position);
+        Character keeper = Acts.Keeper;
+        Acts.StandAt(world.Player, keeper.Center);
 
         var (emote, after) = NextEmote(keeper);
         Assert.Equal("A_Scout_Emote_Wave", emote);
@@ -166,12 +163,12 @@ public class KeeperTests
         Assert.InRange(after, 9.9f, 15.1f);
 
         // Too few coins: a shake of the head; after a sale, a purchase earns a thumbs-up.
-        var product = HudKeeperActs.Display(d => (bool)d["product"] && (int)d["price"] <= 30);
-        HudKeeperActs.PingTwice(world, product);
-        Assert.Equal("A_Scout_Emote_Nono", Emotes(keeper).Last());
-        HudKeeperActs.Sell(world, "Ancient Idol");
-        HudKeeperActs.PingTwice(world, product);
-        Assert.Equal("A_Scout_Emote_ThumbsUp", Emotes(keeper).Last());
+        var product = Acts.Display(d => (bool)d["product"] && (int)d["price"] <= 30);
+        Acts.PingTwice(world.Player, product);
+        Assert.Equal("A_Scout_Emote_Nono", Acts.Emotes(keeper).Last());
+        Acts.Sell(world.Player, "Ancient Idol");
+        Acts.PingTwice(world.Player, product);
+        Assert.Equal("A_Scout_Emote_ThumbsUp", Acts.Emotes(keeper).Last());
         Assert.Empty(Host.Exceptions);
     }
 
@@ -180,7 +177,7 @@ public class KeeperTests
     {
         var world = new World();
         world.Light(world.First);
-        Character keeper = HudKeeperActs.Keeper();
+        Character keeper = Acts.Keeper;
         world.Player.transform.position = keeper.transform.position + new Vector3(30f, -2f, 0f);
         string idle = NextEmote(keeper).Emote;
         float idlePose = keeper.refs.animator.GetFloat("Idle");
@@ -203,11 +200,11 @@ public class KeeperTests
         copy.GetComponent<PhotonView>().InstantiationData = data;
         copy.SetActive(true);
         Character client = copy.GetComponent<Character>();
-        int played = Emotes(client).Length;
+        int played = Acts.Emotes(client).Length;
         Host.StepSeconds(16f);
         Assert.Equal(idlePose, client.refs.animator.GetFloat("Idle"));
         Assert.Equal(badges, client.data.badgeStatus);
-        Assert.Equal(played, Emotes(client).Length);
+        Assert.Equal(played, Acts.Emotes(client).Length);
 
         Network.LocalIsMasterClient = true;
         Assert.Equal(idle, NextEmote(client).Emote);

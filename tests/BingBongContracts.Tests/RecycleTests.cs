@@ -4,16 +4,12 @@ using Photon.Pun;
 using StandIn;
 using UnityEngine;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace BingBongContracts.Tests;
 
 [Collection("host")]
 public class RecycleTests
 {
-    private static Item[] Orbit() =>
-        Object.FindObjectsByType<RecycleOrbitHoverTarget>(FindObjectsSortMode.None).Select(t => t.GetComponent<Item>()).ToArray();
-
     /// <summary>A shop opened while the player carries bandages, which a request then names unless the
     /// shop sells them itself; worlds are built until one does.</summary>
     private static World ShopAskingForBandages()
@@ -21,10 +17,10 @@ public class RecycleTests
         for (int attempt = 0; attempt < 20; attempt++)
         {
             var world = new World();
-            Counter.Pick(world.Player, "Bandages");
+            Acts.Pick(world.Player, "Bandages");
             world.Light(world.First);
             Host.StepSeconds(2f);
-            if (Orbit().Any(item => item.name.StartsWith("Bandages"))) return world;
+            if (Acts.Orbit().Any(item => item.name.StartsWith("Bandages"))) return world;
         }
         throw new Xunit.Sdk.XunitException("no shop asked for the carried bandages");
     }
@@ -36,11 +32,12 @@ public class RecycleTests
     {
         World world = ShopAskingForBandages();
         Item bandages = ItemDatabase.Instance.Objects.First(i => i.gameObject.name == "Bandages");
-        Counter.Stash(world.Player, Counter.SlotOf(world.Player, bandages.itemID));
+        Acts.Hold(world.Player, bandages.itemID);
+        Acts.Stash(world.Player);
 
         Assert.Equal((int)(BuyPrice(bandages) * 1.5f), Game.Shop.CoinBalance);
-        Assert.DoesNotContain(Orbit(), item => item.itemID == bandages.itemID);
-        Assert.Equal(2, Orbit().Length);
+        Assert.DoesNotContain(Acts.Orbit(), item => item.itemID == bandages.itemID);
+        Assert.Equal(2, Acts.Orbit().Length);
         Assert.Empty(Host.Exceptions);
     }
 
@@ -48,8 +45,8 @@ public class RecycleTests
     public void RequestedKindsCircleTheKeepersHeadAsProtectedPreviewsThatShowTheirPrice()
     {
         World world = ShopAskingForBandages();
-        Character keeper = Counter.Keeper;
-        Item[] orbit = Orbit();
+        Character keeper = Acts.Keeper;
+        Item[] orbit = Acts.Orbit();
         Assert.Equal(3, orbit.Length);
         Vector3 center = keeper.Head + Vector3.up * 0.75f;
         foreach (Item item in orbit)
@@ -87,22 +84,21 @@ public class RecycleTests
     {
         World world = ShopAskingForBandages();
         Item bandages = ItemDatabase.Instance.Objects.First(i => i.gameObject.name == "Bandages");
-        byte slot = Counter.SlotOf(world.Player, bandages.itemID);
-        world.Player.refs.items.EquipSlot(Zorro.Core.Optionable<byte>.Some(slot));
+        Acts.Hold(world.Player, bandages.itemID);
         world.Player.data.currentItem.photonView.RPC("ReduceUsesRPC", RpcTarget.All);
-        Counter.Stash(world.Player, slot);
+        Acts.Stash(world.Player);
         // One of its two uses is left.
         int bandagesValue = (int)(BuyPrice(bandages) * 1.5f * 0.5f);
         Assert.Equal(bandagesValue, Game.Shop.CoinBalance);
 
-        Item other = Orbit().First(item => !item.name.StartsWith("Bandages"));
+        Item other = Acts.Orbit().First(item => !item.name.StartsWith("Bandages"));
         int otherValue = (int)(BuyPrice(other) * 1.5f);
-        Counter.Stash(world.Player, Counter.Pick(world.Player, other.itemID));
+        Acts.Sell(world.Player, Acts.Name(other.itemID));
         Assert.Equal(bandagesValue + otherValue, Game.Shop.CoinBalance);
-        Assert.Single(Orbit());
+        Assert.Single(Acts.Orbit());
 
         // Bandages are no longer asked for: a second one is an ordinary sale.
-        Counter.Stash(world.Player, Counter.Pick(world.Player, "Bandages"));
+        Acts.Sell(world.Player, "Bandages");
         Assert.Equal(bandagesValue + otherValue + (int)(BuyPrice(bandages) * 0.6f), Game.Shop.CoinBalance);
         Assert.Contains(Host.Log, line => line.Contains("Sold items"));
         Assert.Empty(Host.Exceptions);
@@ -111,16 +107,16 @@ public class RecycleTests
     [Fact]
     public void AKindOwedToAnActiveTransportIsNeverRequestedForRecycling()
     {
-        (World world, JToken offer) = Counter.ShopOffering(c =>
-            Counter.Is(c, ContractKind.Transport) && ItemDatabase.TryGetItem((ushort)(int)c["target"], out Item cargo) && ContractCatalog.IsStockItem(cargo));
-        Counter.Accept(world, offer);
-        Assert.NotEqual(byte.MaxValue, Counter.SlotOf(world.Player, (int)offer["target"]));
+        (World world, JToken offer) = Acts.ShopOffering(c =>
+            Acts.Is(c, ContractKind.Transport) && ItemDatabase.TryGetItem((ushort)(int)c["target"], out Item cargo) && ContractCatalog.IsStockItem(cargo));
+        Acts.Accept(world.Player, (int)offer["id"]);
+        Assert.NotEqual(byte.MaxValue, Acts.SlotOf(world.Player, (int)offer["target"]));
 
         world.Light(world.Second);
         Host.StepSeconds(2f);
 
-        Assert.NotEmpty(Orbit());
-        Assert.DoesNotContain(Orbit(), item => item.itemID == (int)offer["target"]);
+        Assert.NotEmpty(Acts.Orbit());
+        Assert.DoesNotContain(Acts.Orbit(), item => item.itemID == (int)offer["target"]);
         Assert.Empty(Host.Exceptions);
     }
 }

@@ -9,56 +9,20 @@ namespace BingBongContracts.Tests;
 [Collection("host")]
 public class SpecialTaskTests
 {
-    // Places the chosen task on a scroll of the open shop and accepts it the player's way: two
-    // pings on the scroll, standing beside it. `before` runs while the task is only offered.
+    // Places the chosen task on a scroll of the open shop and accepts it the player's way.
+    // `before` runs while the task is only offered.
     private static ContractOffer Accept(World world, SpecialTaskId task, System.Action before = null)
     {
-        Assert.True(Game.Shop.TryForceSpecialTaskForTest(task, out int offerId, out string message), message);
-        ContractOffer offer = Game.Shop.ContractOffers.Single(o => o.Id == offerId);
+        ContractOffer offer = Acts.Force(task);
         before?.Invoke();
-        Item scroll = null;
-        Assert.True(Host.StepUntil(() => (scroll = ScrollOf(offerId)) != null));
-        Ping(world.Player, scroll.transform.position);
+        Acts.Accept(world.Player, offer.Id);
         Assert.Equal(ContractState.Active, offer.State);
         return offer;
     }
 
-    // Lights the campfire and waits until its shop has opened its stock and laid out its offers.
-    private static void OpenShop(World world, Campfire campfire)
-    {
-        int from = Host.Log.Count;
-        world.Light(campfire);
-        Assert.True(Host.StepUntil(() => Host.Log.Skip(from).Any(line => line.Contains("Shop stock unlocked"))));
-    }
-
-    private static Item ScrollOf(int offerId)
-    {
-        var display = Game.State()["displays"]?.FirstOrDefault(d => (int)d["contract"] == offerId);
-        return display == null ? null : PhotonView.Find((int)display["view"])?.GetComponent<Item>();
-    }
-
-    private static void Ping(Character pinger, Vector3 point)
-    {
-        pinger.transform.position += point + Vector3.back * 2f - pinger.Center;
-        for (int i = 0; i < 2; i++)
-        {
-            pinger.photonView.RPC(nameof(PointPinger.ReceivePoint_Rpc), RpcTarget.All, point, Vector3.up);
-            Host.Step();
-        }
-    }
-
     private static void Eat(Character eater, string itemName)
     {
-        PickUp(eater, itemName);
-        eater.data.currentItem.Consume(eater.photonView.ViewID);
-        Host.Step();
-    }
-
-    // The item is taken into a free slot and held, as the game does on a pick-up.
-    private static void PickUp(Character character, string itemName)
-    {
-        Item item = PhotonNetwork.InstantiateItemRoom(itemName, character.Center, Quaternion.identity, true).GetComponent<Item>();
-        item.RequestPickup(character.photonView);
+        Acts.Pick(eater, itemName).Consume(eater.photonView.ViewID);
         Host.Step();
     }
 
@@ -72,8 +36,7 @@ public class SpecialTaskTests
     [Fact]
     public void AcceptedCountingTaskCompletesAndPaysAfterItsCount()
     {
-        var world = new World();
-        OpenShop(world, world.First);
+        var world = Acts.OpenShop();
         ContractOffer offer = Accept(world, SpecialTaskId.OpenLuggage);
         int before = Game.Shop.CoinBalance;
         for (int i = 0; i < 4; i++) OpenLuggage(new Vector3(20f, 0f, 5f * i));
@@ -91,7 +54,7 @@ public class SpecialTaskTests
     {
         var world = new World();
         var ascent = new GameObject("AscentUI").AddComponent<AscentUI>();
-        OpenShop(world, world.First);
+        Acts.Open(world, world.First);
         ContractOffer offer = Accept(world, SpecialTaskId.EatFood, () => Eat(world.Player, "Apple Berry Red"));
         Eat(world.Player, "Flare");
         Eat(world.Player, "Bandages");
@@ -103,7 +66,7 @@ public class SpecialTaskTests
         // Still open at the next camp: its open page stands at the next shop as a settlement page.
         world.Light(world.Second);
         Item page = null;
-        Assert.True(Host.StepUntil(() => (page = ScrollOf(offer.Id)) != null));
+        Assert.True(Host.StepUntil(() => (page = Acts.Display(offer.Id)) != null));
         Assert.IsType<Guidebook>(page);
         int before = Game.Shop.CoinBalance;
         for (int i = 0; i < 3; i++) Eat(world.Player, "Mushroom Normie");
@@ -125,7 +88,7 @@ public class SpecialTaskTests
     {
         var world = new World();
         MapHandler.Instance.biomes[1] = Biome.BiomeType.Roots;
-        OpenShop(world, world.First);
+        Acts.Open(world, world.First);
         ContractOffer mushrooms = Accept(world, SpecialTaskId.EatDifferentMushrooms);
         Assert.Equal(RouteRegion.Roots, mushrooms.OriginRegion);
         Eat(world.Player, "Mushroom Normie");
@@ -142,12 +105,12 @@ public class SpecialTaskTests
         string[] kinds = { "Compass", "Compass", "Flare", "Lantern", "Rope Spool", "Binoculars", "Compass", "Bandages" };
         foreach (string kind in kinds)
         {
-            PickUp(world.Player, kind);
+            Acts.Pick(world.Player, kind);
             world.Player.refs.items.DropItemRpc(world.Player.refs.items.currentSelectedSlot.Value, world.Player.Center, null);
         }
         Assert.Equal(6, picks.Progress);
         Assert.Equal(ContractState.Active, picks.State);
-        PickUp(world.Player, "Skull");
+        Acts.Pick(world.Player, "Skull");
         Assert.Equal(ContractState.Completed, picks.State);
         Assert.Empty(Host.Exceptions);
     }
@@ -159,7 +122,7 @@ public class SpecialTaskTests
         Vector3 spring = world.Second.transform.position + new Vector3(30f, 0f, 0f);
         NewOnsen(Biome.BiomeType.Alpine, spring);
         NewOnsen(Biome.BiomeType.Tropics, spring + new Vector3(20f, 0f, 0f));
-        OpenShop(world, world.Second);
+        Acts.Open(world, world.Second);
         ContractOffer offer = Accept(world, SpecialTaskId.SoakHotSpring);
         Assert.Equal(RouteRegion.Alpine, offer.OriginRegion);
         int before = Game.Shop.CoinBalance;
@@ -201,7 +164,7 @@ public class SpecialTaskTests
         var world = new World();
         var beach = new GameObject("Campfire Beach").AddComponent<Campfire>();
         beach.transform.position = new Vector3(0f, 0f, -60f);
-        OpenShop(world, beach);
+        Acts.Open(world, beach);
         ContractOffer offer = Accept(world, SpecialTaskId.SprintDistance);
         Assert.Equal(RouteRegion.Shore, offer.OriginRegion);
         int before = Game.Shop.CoinBalance;
@@ -242,7 +205,7 @@ public class SpecialTaskTests
         {
             var world = new World();
             Character mate = PhotonNetwork.Instantiate("Character", new Vector3(3f, 0f, -6f), Quaternion.identity).GetComponent<Character>();
-            OpenShop(world, world.First);
+            Acts.Open(world, world.First);
             ContractOffer offer = Accept(world, SpecialTaskId.NoFoodUntilNextShop);
             Eat(mate, "Apple Berry Red");
             Assert.False(offer.SpecialFailed);
@@ -262,7 +225,7 @@ public class SpecialTaskTests
     public void GeyserWarmthNeedsAnAlpineGeyserAndCountsTimeInsideItsTrigger()
     {
         var world = new World();
-        OpenShop(world, world.Second);
+        Acts.Open(world, world.Second);
         Assert.False(Game.Shop.TryForceSpecialTaskForTest(SpecialTaskId.WarmByGeyser, out _, out _));
 
         var alpine = new GameObject("Alpine").AddComponent<Biome>();
@@ -296,7 +259,7 @@ public class SpecialTaskTests
         zone.windActive = true;
         var storm = new GameObject("Rain").AddComponent<StormVisual>();
         storm.transform.SetParent(zone.transform);
-        OpenShop(world, world.First);
+        Acts.Open(world, world.First);
         ContractOffer offer = Accept(world, SpecialTaskId.RainClimb);
         world.Player.data.isClimbing = true;
 

@@ -5,7 +5,6 @@ using StandIn;
 using TMPro;
 using UnityEngine;
 using Xunit;
-using Zorro.Core;
 
 namespace BingBongContracts.Tests;
 
@@ -18,9 +17,9 @@ public class SyncTests
     [Fact]
     public void ANonMasterClientAppliesTheHostsRoomPropertyToItsCoinsAndContracts()
     {
-        var world = OpenShop();
+        var world = Acts.OpenShop();
         var hud = new GameObject("AscentUI").AddComponent<AscentUI>();
-        Sell(world, RedApple);
+        Acts.Sell(world.Player, "Apple Berry Red");
         ContractOffer accepted = Accept(world, Game.Shop.ContractOffers.First(o => o.Kind == ContractKind.Transport));
         string hostState = HostState();
         int balance = Game.Shop.CoinBalance;
@@ -43,10 +42,9 @@ public class SyncTests
     [Fact]
     public void TheHostsRoomPropertyHoldsItsCoinsRunKeeperContainersContractsAndDisplays()
     {
-        var world = OpenShop();
-        Sell(world, RedApple);
-        Assert.True(Game.Shop.TryForceSpecialTaskForTest(SpecialTaskId.PickDifferentItems, out int offerId, out string message), message);
-        ContractOffer accepted = Accept(world, Game.Shop.ContractOffers.Single(o => o.Id == offerId));
+        var world = Acts.OpenShop();
+        Acts.Sell(world.Player, "Apple Berry Red");
+        ContractOffer accepted = Accept(world, Acts.Force(SpecialTaskId.PickDifferentItems));
         HostState();
 
         JObject state = Game.State();
@@ -74,13 +72,13 @@ public class SyncTests
     [Fact]
     public void AClientAppliesTheHostStateOnceEveryObjectItNamesExists()
     {
-        var world = OpenShop();
+        var world = Acts.OpenShop();
         ContractOffer accepted = Accept(world, Game.Shop.ContractOffers.First(o => o.Kind == ContractKind.Transport));
         world.Light(world.Second); // where its open page stands
         Assert.True(Host.StepUntil(() => Game.State()["displays"].Any(d => (int)d["contract"] == accepted.Id)));
         Host.StepSeconds(1f);
         JObject state = JObject.Parse(HostState());
-        Guidebook page = DisplayOf(state, accepted.Id).GetComponent<Guidebook>();
+        Guidebook page = Acts.Display(accepted.Id).GetComponent<Guidebook>();
         JToken product = state["displays"].First(d => (bool)d["product"]);
         Item productItem = PhotonView.Find((int)product["view"]).GetComponent<Item>();
 
@@ -123,14 +121,8 @@ public class SyncTests
     [Fact]
     public void AClientOfAGreedyRunSeesTheHelicopterTicketPage()
     {
-        var world = new World(startRun: false);
-        world.StartRun(GreedyAscentRegistry.DisplayAscentIndex);
-        Host.StepUntil(() => Time.time > 2.5f);
-        var summit = new GameObject("Summit").transform;
-        var progress = new GameObject("Mountain Progress").AddComponent<MountainProgressHandler>();
-        progress.progressPoints = [new MountainProgressHandler.ProgressPoint { transform = summit, biome = Biome.BiomeType.Peak }];
-        progress.TriggerReached(progress.progressPoints[0], true);
-        Host.StepSeconds(3f);
+        new World(startRun: false).StartRun(GreedyAscentRegistry.DisplayAscentIndex);
+        Acts.ReachPeak();
         JObject state = JObject.Parse(HostState());
         JToken ticket = state["displays"].Single(d => (int)d["special"] != 0);
         var page = PhotonView.Find((int)ticket["view"]).GetComponent<Guidebook>();
@@ -152,9 +144,8 @@ public class SyncTests
     [Fact]
     public void AClientsReportedDeedReachesTheMastersTaskAndAForgedOneDoesNot()
     {
-        var world = OpenShop();
-        Assert.True(Game.Shop.TryForceSpecialTaskForTest(SpecialTaskId.PickDifferentItems, out int offerId, out string message), message);
-        ContractOffer offer = Accept(world, Game.Shop.ContractOffers.Single(o => o.Id == offerId));
+        var world = Acts.OpenShop();
+        ContractOffer offer = Accept(world, Acts.Force(SpecialTaskId.PickDifferentItems));
 
         Network.LocalIsMasterClient = false;
         Network.Sent.Clear();
@@ -175,16 +166,6 @@ public class SyncTests
         Assert.Empty(Host.Exceptions);
     }
 
-    private static World OpenShop()
-    {
-        var world = new World();
-        Host.Log.Clear();
-        world.Light(world.First);
-        Assert.True(Host.StepUntil(() => Host.Log.Any(line => line.Contains("Shop stock unlocked"))));
-        Host.StepSeconds(1f); // the display luggage's lids fade out
-        return world;
-    }
-
     /// <summary>Lets the host's sync run, and gives the state it wrote into the room.</summary>
     private static string HostState()
     {
@@ -192,30 +173,10 @@ public class SyncTests
         return (string)PhotonNetwork.CurrentRoom.CustomProperties[Key];
     }
 
-    private static Transform DisplayOf(JObject state, int contractId) =>
-        PhotonView.Find((int)state["displays"].First(d => (int)d["contract"] == contractId)["view"]).transform;
-
-    /// <summary>Earns coins by selling an item to the keeper, as a player does.</summary>
-    private static void Sell(World world, ushort itemId)
-    {
-        Character keeper = PhotonView.Find((int)Game.State()["keeper"]).GetComponent<Character>();
-        world.Player.transform.position = keeper.transform.position + Vector3.back * 2f;
-        Assert.True(world.Player.player.AddItem(itemId, null, out byte slot));
-        world.Player.refs.items.EquipSlot(Optionable<byte>.Some(slot));
-        keeper.refs.backpackHandler.StashInBackpack(world.Player, 0);
-        Host.Step(2);
-    }
-
     /// <summary>Accepts an offer with two pings on its scroll, standing beside it.</summary>
     private static ContractOffer Accept(World world, ContractOffer offer)
     {
-        Transform scroll = DisplayOf(JObject.Parse(HostState()), offer.Id);
-        world.Player.transform.position = scroll.position + Vector3.back * 2f;
-        for (int i = 0; i < 2; i++)
-        {
-            world.Player.photonView.RPC("ReceivePoint_Rpc", RpcTarget.All, scroll.position, Vector3.up);
-            Host.Step();
-        }
+        Acts.Accept(world.Player, offer.Id);
         Assert.True(offer.Accepted);
         return offer;
     }

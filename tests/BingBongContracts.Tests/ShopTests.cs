@@ -68,21 +68,14 @@ public class ShopTests
     [Fact]
     public void ReachingTheSummitBuildsTheScoutmastersPeakShop()
     {
-        var world = new World();
-        var marker = new GameObject("Summit").transform;
-        marker.position = new Vector3(60f, 0f, 40f);
-        var progress = new GameObject("Progress").AddComponent<MountainProgressHandler>();
-        var summit = new MountainProgressHandler.ProgressPoint { transform = marker, biome = Biome.BiomeType.Peak };
-        progress.progressPoints = new[] { new MountainProgressHandler.ProgressPoint { transform = marker, biome = Biome.BiomeType.Alpine }, summit };
-
-        Host.StepSeconds(2.1f); // the plug-in ignores progress triggers in the first two seconds after load
-        progress.TriggerReached(summit, true);
-        Host.StepSeconds(3f);
+        new World();
+        Acts.ReachPeak();
 
         var state = Game.State();
         Assert.Equal((int)RouteRegion.Peak, (int)state["region"]);
         Assert.Equal((int)NpcVariant.Scoutmaster, (int)state["variant"]);
-        Assert.InRange(Vector3.Distance(Keeper(state).transform.position, marker.position + Vector3.forward * 48f + Vector3.right * 7f), 0f, 15f);
+        // The shop stands 48 ahead of the summit marker and 7 to its side.
+        Assert.InRange(Vector3.Distance(Keeper(state).transform.position, new Vector3(67f, 0f, 88f)), 0f, 15f);
         Assert.Empty(Host.Exceptions);
     }
 

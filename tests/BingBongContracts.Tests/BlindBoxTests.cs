@@ -48,7 +48,7 @@ public class BlindBoxTests
         Vector3 place = clown.transform.position;
         Item bought = Buy(world, clown);
 
-        Assert.Equal(90, (int)Game.State()["balance"]);
+        Assert.Equal(110, (int)Game.State()["balance"]);
         Assert.Equal(BlindBoxKind.Clown, GiftItemRegistry.GetKind(bought));
         Assert.Equal(seed, bought.GetComponent<GiftItem>().AppearanceSeed);
         Assert.True(clown == null);
@@ -96,13 +96,14 @@ public class BlindBoxTests
     private static int Cooked(Item item) => item.GetData<IntItemData>(DataEntryKey.CookedAmount).Value;
 
     // A shop at the first campfire whose keeper has the variant that the first roll of 0-99 gives;
-    // the team has 100 coins.
+    // the team has earned 120 coins by selling it four Scout Effigies.
     private static World OpenShop(int roll)
     {
         var world = new World();
         typeof(ContractShopManager).GetField("random", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Game.Shop, new FirstRoll(roll));
-        typeof(ContractShopManager).GetField("coins", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Game.Shop, 100);
         Acts.Open(world, world.First);
+        Acts.Sell(world.Player, "ScoutEffigy", "ScoutEffigy", "ScoutEffigy", "ScoutEffigy");
+        Assert.Equal(120, Game.Shop.CoinBalance);
         return world;
     }
 

@@ -161,7 +161,7 @@ namespace StandIn
             }
             else if (obj is Component c)
             {
-                if (c is Transform) { Destroy(c.gameObject); return; }
+                if (c is Transform) { DestroyNow(c.gameObject); return; }
                 Disable(c);
                 if (c is Behaviour { awoken: true } b) Invoke(b, "OnDestroy");
                 c.go?.components.Remove(c);
@@ -173,8 +173,6 @@ namespace StandIn
                 Forget(obj);
             }
         }
-
-        private static void Destroy(GameObject g) => DestroyNow(g);
 
         private static void Disable(Component c)
         {
@@ -310,7 +308,7 @@ namespace StandIn
             if (original is Component c)
             {
                 var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-                GameObject copy = CloneTree(c.gameObject, parent, worldStays, position, rotation, map);
+                CloneTree(c.gameObject, parent, worldStays, position, rotation, map);
                 return (Object)map[c];
             }
             Object asset = original.CloneObject();

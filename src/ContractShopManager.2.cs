@@ -263,7 +263,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
     private void ResolveArrivalAndDeadlines(CampShop originShop, int nextLightOrdinal)
     {
-        // High-ground and safe-passage tasks from the departing shop are completed before the
+        // No-food and no-item-use tasks from the departing shop are completed before the
         // deadline sweep, so reaching the next camp pays them instead of defaulting them. A
         // stage-amulet task from that shop that is still open at this point fails.
         CompleteArrivalConstraintTasks(originShop);

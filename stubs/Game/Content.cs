@@ -23,6 +23,7 @@ namespace StandIn
             Berrynana Blue|5|Berry|Shore|food
             Berrynana Peel Yellow|6|-|-|peel
             Berrynana Peel Blue|7|-|-|peel
+            Berrynana Peel Pink|67|-|-|peel
             Clusterberry Red|8|Berry|Shore|food
             Clusterberry Yellow|9|Berry|Shore|food
             Kingberry Purple|10|Berry|Shore|food

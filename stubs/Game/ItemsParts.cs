@@ -28,9 +28,16 @@ public class Action_WarpToBiome : MonoBehaviour
     public void DeleteMe() => PhotonNetwork.Destroy(gameObject);
 }
 
+// Using an amulet turns its holder a little more to stone.
 public class AmuletBase : MonoBehaviour
 {
     public int amuletIndex;
+
+    private void Awake()
+    {
+        Item item = GetComponent<Item>();
+        item.OnPrimaryFinishedCast += () => item.holderCharacter.data.petrifyAmount++;
+    }
 }
 
 public class BananaPeel : MonoBehaviour { }
@@ -52,7 +59,7 @@ public class Breakable : MonoBehaviour
     public void RPC_BroadcastBreak() => Destroy(gameObject);
 }
 
-// Collision messages come from the acting caller: the stand-in simulates no contacts.
+// Collision messages come from the acting caller through Host.Collide: the stand-in simulates no contacts.
 public class EventOnItemCollision : MonoBehaviour
 {
     private bool triggered;
@@ -121,12 +128,20 @@ public class ConstructablePreview : MonoBehaviour
     public GameObject enableIfValid;
 }
 
-// Placing a built item: the preview shown while constructing goes when the construction is finished.
+// Placing a built item: using the held item shows its preview where it is and constructs it there;
+// the preview goes when the construction is finished.
 public class Constructable : MonoBehaviour
 {
     public ConstructablePreview previewPrefab;
     public ConstructablePreview currentPreview;
     private bool constructing;
+
+    private void Awake() => GetComponent<Item>().OnPrimaryFinishedCast += () =>
+    {
+        currentPreview = Instantiate(previewPrefab, transform.position, Quaternion.identity);
+        constructing = true;
+        FinishConstruction();
+    };
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FinishConstruction()

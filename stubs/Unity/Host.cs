@@ -51,6 +51,13 @@ namespace StandIn
         /// <summary>Holds the key down during the next stepped frame.</summary>
         public static void Press(KeyCode key) => pressed.Add(key);
 
+        /// <summary>Delivers a collision to the object: its behaviours get OnCollisionEnter now.</summary>
+        public static void Collide(GameObject target)
+        {
+            foreach (Component c in target.components.ToArray())
+                if (c is Behaviour b && Object.Alive(b)) Invoke(b, "OnCollisionEnter");
+        }
+
         public static void Step(int frames = 1)
         {
             for (int i = 0; i < frames; i++) Frame();

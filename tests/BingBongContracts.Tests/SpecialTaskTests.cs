@@ -33,6 +33,22 @@ public class SpecialTaskTests
         Host.Step();
     }
 
+    // A throw as the game makes it: the item lands in the world with its thrower set on it.
+    private static Item Throw(Character thrower, string itemName)
+    {
+        Item item = PhotonNetwork.InstantiateItemRoom(itemName, thrower.Center + Vector3.forward * 3f, Quaternion.identity, true).GetComponent<Item>();
+        item.photonView.RPC(nameof(Item.RPC_SetThrownData), RpcTarget.All, thrower.photonView.ViewID);
+        return item;
+    }
+
+    // Picks the item up, uses it in hand and puts it down again.
+    private static void Use(Character user, string itemName)
+    {
+        Acts.Pick(user, itemName).FinishCastPrimary();
+        user.refs.items.DropItemRpc(user.refs.items.currentSelectedSlot.Value, user.Center, null);
+        Host.Step();
+    }
+
     [Fact]
     public void AcceptedCountingTaskCompletesAndPaysAfterItsCount()
     {
@@ -284,6 +300,75 @@ public class SpecialTaskTests
         world.Player.data.isClimbing = true;
         Climb(-40f, 10f);
         Assert.Equal(ContractState.Completed, offer.State);
+        Assert.Empty(Host.Exceptions);
+    }
+
+    [Fact]
+    public void ThrownPeelsCountByKindAndCoconutsAndMushroomsCountOnTheirFirstHit()
+    {
+        var world = Acts.OpenShop();
+        ContractOffer peels = Accept(world, SpecialTaskId.ThrowDifferentBananaPeels);
+        foreach (string kind in new[] { "Berrynana Peel Yellow", "Berrynana Peel Yellow", "Berrynana Peel Blue" }) Throw(world.Player, kind);
+        Assert.Equal(2, peels.Progress);
+        int before = Game.Shop.CoinBalance;
+        Throw(world.Player, "Berrynana Peel Pink");
+        Assert.Equal(ContractState.Completed, peels.State);
+        Assert.Equal(before + peels.Reward, Game.Shop.CoinBalance);
+
+        ContractOffer coconuts = Accept(world, SpecialTaskId.KnockCoconuts);
+        Item first = PhotonNetwork.InstantiateItemRoom("Item_Coconut", new Vector3(10f, 4f, 0f), Quaternion.identity, true).GetComponent<Item>();
+        Host.Collide(first.gameObject);
+        Host.Collide(first.gameObject);
+        Assert.Equal(1, coconuts.Progress);
+        for (int i = 0; i < 3; i++)
+            Host.Collide(PhotonNetwork.InstantiateItemRoom("Item_Coconut", new Vector3(12f + i, 4f, 0f), Quaternion.identity, true));
+        Assert.Equal(ContractState.Completed, coconuts.State);
+
+        // A mushroom is placed when it lands after the local player threw it, once.
+        ContractOffer mushrooms = Accept(world, SpecialTaskId.PlaceMushroomItems);
+        Host.Collide(PhotonNetwork.InstantiateItemRoom("ShelfShroom", new Vector3(8f, 0f, 0f), Quaternion.identity, true));
+        Item shelf = Throw(world.Player, "ShelfShroom");
+        Host.Collide(shelf.gameObject);
+        Host.Collide(shelf.gameObject);
+        Assert.Equal(1, mushrooms.Progress);
+        Host.Collide(Throw(world.Player, "WarpFungus").gameObject);
+        Assert.Equal(ContractState.Completed, mushrooms.State);
+        Assert.Empty(Host.Exceptions);
+    }
+
+    [Fact]
+    public void TheRegionsStageAmuletTakenFromItsStatueAndAPlacedStoveCountAsUses()
+    {
+        var world = Acts.OpenShop();
+        // The region's statue, as the map has it: a spawner whose first child holds the amulet that lies there.
+        var tropics = new GameObject("Tropics").AddComponent<Biome>();
+        tropics.biomeType = Biome.BiomeType.Tropics;
+        var spawner = new GameObject("Amulet Statues").AddComponent<PropSpawner_AmuletStatues>();
+        spawner.transform.SetParent(tropics.transform);
+        var statue = new GameObject("Statue");
+        statue.transform.SetParent(spawner.transform);
+        var lying = new GameObject("Amulet").AddComponent<FakeItem>();
+        lying.transform.SetParent(statue.transform);
+        ItemDatabase.TryGetItem(53, out lying.realItemPrefab);
+
+        ContractOffer amulet = Accept(world, SpecialTaskId.UseStageAmulet);
+        Assert.Equal(53, amulet.SpecialTargetItemId);
+        Use(world.Player, "Amulet_Healing");
+        Use(world.Player, "Amulet_Clone");
+        Assert.Equal(ContractState.Active, amulet.State);
+        int before = Game.Shop.CoinBalance;
+        lying.pickedUp = true;
+        Use(world.Player, "Amulet_Healing");
+        Assert.Equal(ContractState.Completed, amulet.State);
+        Assert.Equal(before + amulet.Reward, Game.Shop.CoinBalance);
+
+        ContractOffer uses = Accept(world, SpecialTaskId.UseConsumableItem);
+        Use(world.Player, "Portable Stove");
+        Assert.Equal(1, uses.Progress);
+        Assert.Empty(Object.FindObjectsByType<ConstructablePreview>(FindObjectsInactive.Include, FindObjectsSortMode.None));
+        ContractOffer noUse = Accept(world, SpecialTaskId.NoItemUseUntilNextShop);
+        Use(world.Player, "Portable Stove");
+        Assert.True(noUse.SpecialFailed);
         Assert.Empty(Host.Exceptions);
     }
 }

@@ -137,6 +137,8 @@ internal sealed partial class ContractShopManager : MonoBehaviour
     private IEnumerator FadeLuggageLid(Luggage luggage, float delay)
     {
         if (delay > 0f) yield return new WaitForSeconds(delay);
+        // The luggage can also be destroyed during the open delay.
+        if (luggage == null) yield break;
         float duration = GetAnimationDuration(luggage.GetComponent<Animator>(), "Luggage_Open", 0.5f);
         for (float time = 0f; luggage != null && time < duration; time += Time.deltaTime)
         {
@@ -412,7 +414,9 @@ internal sealed partial class ContractShopManager : MonoBehaviour
                 {
                     state.keeper = shop.Inventory.photonView.ViewID; state.shopId = shop.ShopId;
                     state.variant = (int)shop.Variant; state.region = (int)shop.Region; state.progress = shop.Progress; state.stock = (int)shop.StockState;
-                    foreach (Luggage luggage in shop.Containers) state.containers.Add(luggage.GetComponent<PhotonView>().ViewID);
+                    // Destroyed containers are left out, and display indices count the published ones.
+                    List<Luggage> containers = shop.Containers.FindAll(luggage => luggage != null);
+                    foreach (Luggage luggage in containers) state.containers.Add(luggage.GetComponent<PhotonView>().ViewID);
                     bool teamHasGreedySash = TeamHasGreedySash();
                     foreach (DisplayItem display in shop.Displays)
                     {
@@ -420,7 +424,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
                         state.displays.Add(new NetworkDisplay { view = display.ViewId, contract = display.Contract?.Id ?? -1,
                             price = display.Product == null ? 0 : GetPurchasePrice(display.Product, teamHasGreedySash), product = display.Product != null, discounted = display.Product != null && (display.Product.Discounted || teamHasGreedySash),
                             special = (int)display.SpecialType,
-                            container = display.Container == null ? -1 : shop.Containers.IndexOf(display.Container),
+                            container = display.Container == null ? -1 : containers.IndexOf(display.Container),
                             pose = new[] { pos.x, pos.y, pos.z, rot.x, rot.y, rot.z, rot.w, sc.x, sc.y, sc.z } });
                     }
                 }

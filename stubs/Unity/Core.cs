@@ -111,7 +111,7 @@ namespace UnityEngine
         public override string name { get => go?.name ?? ""; set { if (go != null) go.name = value; } }
         public string tag { get => go.tag; set => go.tag = value; }
         public bool CompareTag(string t) => go.CompareTag(t);
-        public T GetComponent<T>() => go.GetComponent<T>();
+        public T GetComponent<T>() => Alive(this) ? go.GetComponent<T>() : throw new MissingReferenceException(this);
         public Component GetComponent(Type type) => go.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
@@ -120,6 +120,12 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => go.GetComponentsInChildren(includeInactive, result);
         public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
+    }
+
+    // What the engine throws when a destroyed object is still used.
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(Object o) : base("The object of type '" + o.GetType().Name + "' has been destroyed but you are still trying to access it.") { }
     }
 
     public class Behaviour : Component

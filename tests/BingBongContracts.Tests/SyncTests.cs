@@ -70,6 +70,24 @@ public class SyncTests
     }
 
     [Fact]
+    public void TheHostKeepsPublishingItsStateWhenADisplayLuggageIsGone()
+    {
+        var world = Acts.OpenShop();
+        Object.Destroy(PhotonView.Find((int)Game.State()["containers"][0]).gameObject);
+        Acts.Sell(world.Player, "Apple Berry Red");
+        string hostState = HostState();
+        int balance = Game.Shop.CoinBalance;
+        Assert.Equal(balance, (int)JObject.Parse(hostState)["balance"]);
+        Assert.Empty(Host.Exceptions);
+
+        // A client applies it: the luggage that is left and the displays in it are all it names.
+        JoinAsClient();
+        SetHostState(hostState);
+        Assert.Equal(balance, Game.Shop.CoinBalance);
+        Assert.Empty(Host.Exceptions);
+    }
+
+    [Fact]
     public void AClientAppliesTheHostStateOnceEveryObjectItNamesExists()
     {
         var world = Acts.OpenShop();

@@ -36,11 +36,12 @@ internal sealed class BingBongContractPageVisual : MonoBehaviour
         BingBongContractPageVisual visual = guidebook.GetComponent<BingBongContractPageVisual>();
         if (visual != null)
         {
+            // Panels built for the ticket or another contract are built again for this one.
+            if (visual.helicopterTicket || visual.offer?.Id != contract.Id) visual.ClearPanels();
             visual.page = guidebook;
             visual.offer = contract;
             visual.helicopterTicket = false;
-            // With panels already built only the text changes; panel layout and item icons stay as
-            // they were first created.
+            // With panels already built for this contract only the text changes.
             if (visual.panels.Count > 0) visual.RefreshPage();
             else visual.EnsureInitialized();
             return;
@@ -57,6 +58,7 @@ internal sealed class BingBongContractPageVisual : MonoBehaviour
         BingBongContractPageVisual visual = guidebook.GetComponent<BingBongContractPageVisual>();
         // Unlike Attach, the offer is left untouched, because the ticket path never reads it.
         if (visual == null) visual = guidebook.gameObject.AddComponent<BingBongContractPageVisual>();
+        else if (!visual.helicopterTicket) visual.ClearPanels();
         visual.page = guidebook;
         visual.helicopterTicket = true;
         if (visual.panels.Count > 0) visual.RefreshPage();
@@ -70,6 +72,9 @@ internal sealed class BingBongContractPageVisual : MonoBehaviour
         if (page == null || panels.Count > 0 || initializeRoutine != null || !isActiveAndEnabled) return;
         initializeRoutine = StartCoroutine(Initialize());
     }
+
+    // A routine stopped by deactivation is started again by Update once the page is active.
+    private void OnDisable() => initializeRoutine = null;
 
     private IEnumerator Initialize()
     {
@@ -462,6 +467,23 @@ internal sealed class BingBongContractPageVisual : MonoBehaviour
         }
 
         renderedTexture = page.currentRenderTexture;
+    }
+
+    private void ClearPanels()
+    {
+        if (panels.Count == 0) return;
+        // The spread holds both panels and their icons; it is hidden at once so that a page
+        // rendered before the end of the frame does not show it.
+        GameObject spread = panels[0].TaskType.transform.parent.parent.gameObject;
+        spread.SetActive(false);
+        Object.Destroy(spread);
+        OnDestroy();
+        panels.Clear();
+        inkSprites.Clear();
+        inkTextures.Clear();
+        // With panels built no routine runs, but a routine that ended inside StartCoroutine
+        // leaves its handle here.
+        initializeRoutine = null;
     }
 
     private void OnDestroy()

@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using Photon.Pun;
 using StandIn;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace BingBongContracts.Tests;
@@ -196,4 +198,59 @@ public class ContractTests
         Assert.Contains(Host.Log, line => line.Contains("Sold items"));
         Assert.Empty(Host.Exceptions);
     }
+
+    [Fact]
+    public void APageAttachedAgainToAnotherContractOrToTheTicketShowsOnlyItsNewIcons()
+    {
+        new World();
+        Guidebook page = NewPage();
+        BingBongContractPageVisual.Attach(page, Carrying(1, 1));
+        Assert.Equal(["BingBong Contract Ink Apple Berry Red"], Icons(page));
+
+        BingBongContractPageVisual.Attach(page, Carrying(2, 2));
+        Host.Step();
+        Assert.Equal(["BingBong Contract Ink Apple Berry Yellow"], Icons(page));
+
+        // The ticket shows the plane of the game's loading screen.
+        var handler = new GameObject("Loading Screens").AddComponent<LoadingScreenHandler>();
+        handler.loadingScreenPrefabPlane = new GameObject("Plane Screen").AddComponent<LoadingScreen>();
+        var plane = new GameObject("Plane", typeof(RectTransform)).AddComponent<Image>();
+        plane.transform.SetParent(handler.loadingScreenPrefabPlane.transform);
+        plane.sprite = Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f));
+        BingBongContractPageVisual.AttachTicket(page);
+        Host.Step();
+        Assert.Equal(["BingBong Contract Ink Plane"], Icons(page));
+        Assert.Empty(Host.Exceptions);
+    }
+
+    [Fact]
+    public void APageHiddenWhileItWaitsForItsRenderTargetIsBuiltWhenShownAgain()
+    {
+        new World();
+        Guidebook page = NewPage();
+        page.renderCamera.targetTexture = null; // the camera has not taken the page's target yet
+        BingBongContractPageVisual.Attach(page, Carrying(1, 1));
+        Host.Step(2);
+        Assert.Empty(Icons(page));
+
+        page.gameObject.SetActive(false);
+        Host.Step();
+        page.gameObject.SetActive(true);
+        Host.Step(2);
+        Assert.Equal(["BingBong Contract Ink Apple Berry Red"], Icons(page));
+        Assert.True(page.GetComponent<BingBongContractPageVisual>().ReadyForBurn);
+        Assert.Empty(Host.Exceptions);
+    }
+
+    private static Guidebook NewPage() =>
+        PhotonNetwork.InstantiateItemRoom("GuidebookPage", Vector3.up, Quaternion.identity, true).GetComponent<Guidebook>();
+
+    private static ContractOffer Carrying(int id, ushort itemId)
+    {
+        Assert.True(ItemDatabase.TryGetItem(itemId, out Item target));
+        return new ContractOffer { Id = id, Kind = ContractKind.Transport, TargetItem = target, RequiredCount = 1, State = ContractState.Active };
+    }
+
+    private static string[] Icons(Guidebook page) =>
+        page.GetComponentsInChildren<Image>().Where(i => i.name.StartsWith("Item Ink")).Select(i => i.sprite.name).Distinct().ToArray();
 }

@@ -86,8 +86,9 @@ internal sealed class PaperBurnDissolveEffect : MonoBehaviour
         if (page == null || PaperBurnDissolveResources.Shader == null)
             return false;
         var effect = Ensure(page);
-        // A second request while burning is refused and its callback never runs.
-        if (effect == null || effect.burning)
+        // A second request while burning, or while waiting to burn, is refused and its callback
+        // never runs.
+        if (effect == null || effect.IsBurning)
             return false;
 
         // Only the caller's instance gets the callback; other clients run the burn without one.
@@ -170,6 +171,8 @@ internal sealed class PaperBurnDissolveEffect : MonoBehaviour
         Texture source = guidebook.currentRenderTexture;
         if (source == null || source.width <= 0 || source.height <= 0)
             return false;
+        // What an earlier failed prepare or finished burn left is released before it is replaced.
+        OnDestroy();
 
         burnMaterial = new Material(PaperBurnDissolveResources.Shader)
         {

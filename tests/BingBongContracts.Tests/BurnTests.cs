@@ -24,6 +24,22 @@ public class BurnTests
     }
 
     [Fact]
+    public void ABurnRequestWhileThePageWaitsToBurnIsRefusedAndTheFirstStillEndsIt()
+    {
+        var (world, page) = SettlementPage();
+        // The page takes a new render target that its camera has not taken yet, so the burn waits.
+        page.currentRenderTexture = new RenderTexture(512, 256, 0);
+        Acts.Stash(world.Player, frames: 2);
+        Assert.True(page.GetComponent<PaperBurnDissolveEffect>().IsBurning);
+        Assert.False(PaperBurnDissolveEffect.TryPlay(page, Color.red, () => { }));
+
+        page.renderCamera.targetTexture = (RenderTexture)page.currentRenderTexture;
+        Host.StepSeconds(PaperBurnDissolveEffect.Duration + 0.5f);
+        Assert.True(page == null);
+        Assert.Empty(Host.Exceptions);
+    }
+
+    [Fact]
     public void AGoldBurnFreezesThePageAndDissolvesItOverTheBurn()
     {
         var (world, page) = SettlementPage();

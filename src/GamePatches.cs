@@ -675,7 +675,7 @@ namespace BingBongContracts
             MountainProgressHandler.ProgressPoint[] markers = __instance.progressPoints;
             // Ignores triggers in the first 2 seconds after load, replayed or non-reaching
             // triggers, and any point that is not the last progress point in the Peak biome.
-            if (Time.time <= 2f || !__1 || __0.biome != Biome.BiomeType.Peak || markers[markers.Length - 1] != __0)
+            if (Time.timeSinceLevelLoad <= 2f || !__1 || __0.biome != Biome.BiomeType.Peak || markers[markers.Length - 1] != __0)
             {
                 return;
             }

@@ -274,6 +274,10 @@ internal readonly struct NpcAppearance
                 ghost.SetTextureScale(textureProperty, source.GetTextureScale(textureProperty));
             }
             ghostMaterials[i] = ghost;
+            // A copy made by an earlier call (it bears the template's name) is released once its
+            // textures are taken over.
+            if (source != template && source.name == template.name)
+                UnityEngine.Object.Destroy(source);
         }
         renderer.sharedMaterials = ghostMaterials;
     }

@@ -91,6 +91,8 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
+        // The stand-in has one level, loaded when the host starts.
+        public static float timeSinceLevelLoad => time;
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }

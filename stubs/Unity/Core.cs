@@ -125,7 +125,7 @@ namespace UnityEngine
     // What the engine throws when a destroyed object is still used.
     public class MissingReferenceException : Exception
     {
-        public MissingReferenceException(Object o) : base("The object of type '" + o.GetType().Name + "' has been destroyed but you are still trying to access it.") { }
+        public MissingReferenceException(Object o) : base("A destroyed " + o.GetType().Name + " is still used.") { }
     }
 
     public class Behaviour : Component

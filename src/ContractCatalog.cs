@@ -320,7 +320,7 @@ namespace BingBongContracts
         public static bool IsRestockableProduct(Item item)
         {
             CatalogItem entry = GetEntry(item);
-            return entry != null && (entry.Tags & (ModTag.ColorMushroom | ModTag.ColorApple | ModTag.ColorBerrynana | ModTag.ColorClusterberry | ModTag.ColorKingberry | ModTag.ColorPrickleberry | ModTag.ColorShroomberry | ModTag.ColorWinterberry)) != 0;
+            return entry != null && (entry.Tags & ColorTags) != 0;
         }
 
         public static Item ChooseRestockItem(Item item, System.Random random)
@@ -630,9 +630,9 @@ namespace BingBongContracts
             string key = offer?.SpecialTaskLocalizationKey;
             // Index 9 is the column of the localisation row read here; the enum name is used when
             // the key is missing, the row is shorter, or that cell is blank.
-            if (!string.IsNullOrEmpty(key) && LocalizedText.mainTable.TryGetValue(key.ToUpperInvariant(), out List<string> rows) && rows != null && rows.Count > 9 && !string.IsNullOrWhiteSpace(rows[9]))
+            if (!string.IsNullOrEmpty(key) && LocalizedText.mainTable.TryGetValue(key.ToUpperInvariant(), out List<string> row) && row != null && row.Count > 9 && !string.IsNullOrWhiteSpace(row[9]))
             {
-                return rows[9];
+                return row[9];
             }
 
             return task.ToString();

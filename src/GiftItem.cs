@@ -44,12 +44,12 @@ internal static class GiftItemRegistry
             using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(BundleResourceName);
             AssetBundle bundle = AssetBundle.LoadFromStream(stream);
             GameObject visual = bundle.LoadAllAssets<GameObject>()[0];
-            Texture icon = bundle.LoadAllAssets<Texture2D>()[0];
+            Texture giftTexture = bundle.LoadAllAssets<Texture2D>()[0];
             Texture2D previewIcon = bundle.LoadAsset<Texture2D>("Assets/GiftSource/gift_icon.png");
             giftMeshes = bundle.LoadAllAssets<Mesh>();
             Array.Sort(giftMeshes, (left, right) => string.CompareOrdinal(left.name, right.name));
             Material material = new Material(Shader.Find("W/Character")) { name = "M_HolidayProps_Gift", hideFlags = HideFlags.HideAndDontSave };
-            material.SetTexture("_MainTex", icon);
+            material.SetTexture("_MainTex", giftTexture);
             material.SetColor("_Tint", new Color(0.7490197f, 0.7490197f, 0.7490197f, 1f));
             material.SetColor("_Color0", new Color(4.0f, 2.191751f, 0.0f, 0.0f));
             material.SetColor("_Color1", new Color(0.8584906f, 0.6924617f, 0.6924617f, 1f));
@@ -374,10 +374,10 @@ internal sealed class GiftItem : ItemComponent
     [PunRPC]
     private void PlayOpenEffectsRPC(Vector3 position)
     {
-        Character localCharacter = item.holderCharacter ?? Character.localCharacter;
-        if (localCharacter != null)
+        Character character = item.holderCharacter ?? Character.localCharacter;
+        if (character != null)
         {
-            localCharacter.PlayPoofVFX(position);
+            character.PlayPoofVFX(position);
         }
 
         GiftItemRegistry.GiftVisualResources.PlayConfetti(position);

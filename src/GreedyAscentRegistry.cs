@@ -160,7 +160,7 @@ internal static class GreedyAscentRegistry
 
         // Ascent entries sit two slots after their ascent number; insert
         // directly after vanilla Ascent 7.
-        int insert = Mathf.Clamp(InsertAfterVanillaAscent + 3, 0, data.ascents.Count);
+        int insertIndex = Mathf.Clamp(InsertAfterVanillaAscent + 3, 0, data.ascents.Count);
         AscentData.AscentInstanceData original7 = FindVanillaAscentReward(data, InsertAfterVanillaAscent);
         // Falls back to the last entry available at or before index 10 when vanilla Ascent 8 has
         // no entry.
@@ -178,7 +178,7 @@ internal static class GreedyAscentRegistry
             sashSprite = original7?.sashSprite ?? vanillaTopReward?.sashSprite,
             color = SilverColor
         };
-        data.ascents.Insert(insert, greedyAscent);
+        data.ascents.Insert(insertIndex, greedyAscent);
 
         // The retitle has to happen after the localization copy, which reads the original title to
         // find vanilla 8's lines.
@@ -216,9 +216,9 @@ internal static class GreedyAscentRegistry
         AscentData data, int ascent)
     {
         // Vanilla ascent entries sit two slots after their ascent number.
-        int displayIndex = ascent + 2;
-        if (displayIndex >= 0 && displayIndex < data.ascents.Count)
-            return data.ascents[displayIndex];
+        int entryIndex = ascent + 2;
+        if (entryIndex >= 0 && entryIndex < data.ascents.Count)
+            return data.ascents[entryIndex];
         return null;
     }
 
@@ -378,10 +378,10 @@ internal static class GreedyAscentRegistry
         };
 
         Color[] pixels = new Color[mask.Length];
-        float embossScaleMaster = Mathf.Max(1f, Mathf.Min(width, height));
+        float shorterSide = Mathf.Max(1f, Mathf.Min(width, height));
         // Cells are about 1/46 of the shorter side and at least 3 px, so a 460 px side gives 10 px
         // cells.
-        float foilCellSize = Mathf.Max(3f, embossScaleMaster / 46f);
+        float foilCellSize = Mathf.Max(3f, shorterSide / 46f);
         for (int y = 0; y < height; y++)
         {
             for (int x = 0; x < width; x++)
@@ -581,9 +581,9 @@ internal static class GreedyAscentRegistry
         if (sashes == null || sashes.Length == 0)
             return 0;
 
-        int lastVanillaAscent = Array.FindLastIndex(sashes,
+        int lastAscentSashIndex = Array.FindLastIndex(sashes,
             option => option != null && option.requiresAscent);
-        return Mathf.Clamp(lastVanillaAscent + 1, 0, sashes.Length - 1);
+        return Mathf.Clamp(lastAscentSashIndex + 1, 0, sashes.Length - 1);
     }
 
     /// <summary>
@@ -664,7 +664,7 @@ internal static class GreedyAscentRegistry
         refs.sashAscentMaterials = materials;
 
         // Currently rendered material, logged once for diagnostics.
-        Material renderReference = refs.sashRenderer != null && refs.sashRenderer.sharedMaterials.Length > 0
+        Material currentRendererMaterial = refs.sashRenderer != null && refs.sashRenderer.sharedMaterials.Length > 0
             ? refs.sashRenderer.sharedMaterials[0]
             : null;
         greedySashMaterial.renderQueue = 3010;
@@ -672,7 +672,7 @@ internal static class GreedyAscentRegistry
         {
             loggedSashRendererState = true;
             var vertexGhost = greedySashMaterial.HasProperty("_VertexGhost") ? greedySashMaterial.GetFloat("_VertexGhost") : -999f;
-            log?.LogInfo($"Greedy sash renderer state: base={DescribeMaterial(renderReference)}, reference={DescribeMaterial(renderReferenceMaterial)}, custom={DescribeMaterial(greedySashMaterial)}, customVertexGhost={vertexGhost}.");
+            log?.LogInfo($"Greedy sash renderer state: base={DescribeMaterial(currentRendererMaterial)}, reference={DescribeMaterial(renderReferenceMaterial)}, custom={DescribeMaterial(greedySashMaterial)}, customVertexGhost={vertexGhost}.");
         }
     }
 

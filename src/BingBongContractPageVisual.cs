@@ -215,7 +215,6 @@ internal sealed class BingBongContractPageVisual : MonoBehaviour
 
     private List<Sprite> CreateItemSprites()
     {
-        List<Item> targets;
         if (helicopterTicket)
         {
             // With no plane sprite found the ticket shows text only.
@@ -245,7 +244,7 @@ internal sealed class BingBongContractPageVisual : MonoBehaviour
         }
         // Collection contracts with targets show one icon each; everything else shows the single
         // target item.
-        targets = offer.Kind == ContractKind.Collection && offer.CollectionTargets.Count > 0
+        List<Item> targets = offer.Kind == ContractKind.Collection && offer.CollectionTargets.Count > 0
             ? offer.CollectionTargets
             : new List<Item> { offer.TargetItem };
 
@@ -432,8 +431,7 @@ internal sealed class BingBongContractPageVisual : MonoBehaviour
             return;
         }
 
-        int teamCount = GetTeamCount();
-        if (teamCount != renderedTicketTeamCount)
+        if (GetTeamCount() != renderedTicketTeamCount)
         {
             RefreshPage();
         }

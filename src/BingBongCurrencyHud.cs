@@ -39,8 +39,7 @@ internal sealed class BingBongCurrencyHud : MonoBehaviour
 
     public static void Attach(AscentUI ascentUi)
     {
-        GameObject visual = ascentUi.gameObject;
-        BingBongCurrencyHud hud = visual.AddComponent<BingBongCurrencyHud>();
+        BingBongCurrencyHud hud = ascentUi.gameObject.AddComponent<BingBongCurrencyHud>();
         hud.Initialize(ascentUi.text);
     }
 

@@ -169,12 +169,12 @@ internal sealed class BingBongTaskHud : MonoBehaviour
 
     private TaskRow CreateRow(int index)
     {
-        GameObject panel = new($"Task {index + 1}", typeof(RectTransform), typeof(CanvasGroup));
-        panel.transform.SetParent(root, false);
+        GameObject rowObject = new($"Task {index + 1}", typeof(RectTransform), typeof(CanvasGroup));
+        rowObject.transform.SetParent(root, false);
         TaskRow row = new()
         {
-            Root = panel.GetComponent<RectTransform>(),
-            Group = panel.GetComponent<CanvasGroup>(),
+            Root = rowObject.GetComponent<RectTransform>(),
+            Group = rowObject.GetComponent<CanvasGroup>(),
         };
 
         GameObject scroll = new("Scroll", typeof(RectTransform), typeof(CanvasRenderer), typeof(RawImage));
@@ -195,9 +195,9 @@ internal sealed class BingBongTaskHud : MonoBehaviour
         string name, Transform parent, TextAlignmentOptions alignment, Color color,
         FontStyles style, TextWrappingModes wrapping)
     {
-        GameObject visual = new(name, typeof(RectTransform), typeof(CanvasRenderer), typeof(TextMeshProUGUI));
-        visual.transform.SetParent(parent, false);
-        TextMeshProUGUI text = visual.GetComponent<TextMeshProUGUI>();
+        GameObject textObject = new(name, typeof(RectTransform), typeof(CanvasRenderer), typeof(TextMeshProUGUI));
+        textObject.transform.SetParent(parent, false);
+        TextMeshProUGUI text = textObject.GetComponent<TextMeshProUGUI>();
         text.font = sourceText!.font;
         text.fontSharedMaterial = sourceText.fontSharedMaterial;
         text.color = color;
@@ -236,7 +236,7 @@ internal sealed class BingBongTaskHud : MonoBehaviour
         float descriptionWidth = panelWidth - textOffset;
         // The height starts with the header and the gaps between rows, then adds each row's
         // height.
-        float y = headerHeight + headerGap + Mathf.Max(0, visibleOffers.Count - 1) * rowGap;
+        float panelHeight = headerHeight + headerGap + Mathf.Max(0, visibleOffers.Count - 1) * rowGap;
         for (int i = 0; i < visibleOffers.Count; i++)
         {
             TaskRow row = rows[i];
@@ -251,10 +251,10 @@ internal sealed class BingBongTaskHud : MonoBehaviour
             // 17.2 + 3.6 = 51.2, so rows are 75 high.
             row.LayoutHeight = Mathf.Max(sourceSize * RowHeightScale,
                 top + descriptionHeight + gap + progressHeight + bottom);
-            y += row.LayoutHeight;
+            panelHeight += row.LayoutHeight;
         }
 
-        root!.sizeDelta = new Vector2(panelWidth, y);
+        root!.sizeDelta = new Vector2(panelWidth, panelHeight);
         root.anchoredPosition = new Vector2(
             -sourceSize * PanelOffsetXScale,
             sourceSize * PanelOffsetYScale);

@@ -16,7 +16,7 @@ internal static class PlacementPreviewMaterialSource
 {
     private const string RecycleShaderName = "BingBongContracts/RecyclePreview";
     private const float RecycleOpacity = 0.8f;
-    private static Material material;
+    private static Material vanillaPreviewMaterial;
     private static Material orbitMaterial;
     private static Material ancientOrbitMaterial;
 
@@ -58,16 +58,16 @@ internal static class PlacementPreviewMaterialSource
             hideFlags = HideFlags.HideAndDontSave
         };
         var color = common.GetColor("_Color0");
-        float luminance = Mathf.Max(color.r, Mathf.Max(color.g, color.b));
+        float brightness = Mathf.Max(color.r, Mathf.Max(color.g, color.b));
         ancientOrbitMaterial.SetColor("_Color0",
-            new Color(luminance, luminance, luminance, 1f));
+            new Color(brightness, brightness, brightness, 1f));
         return ancientOrbitMaterial;
     }
 
     private static Material FindVanillaValidPreviewMaterial()
     {
-        if (material != null)
-            return material;
+        if (vanillaPreviewMaterial != null)
+            return vanillaPreviewMaterial;
         foreach (var constructable in Resources.FindObjectsOfTypeAll<Constructable>())
         {
             var preview = constructable?.previewPrefab?.enableIfValid;
@@ -76,9 +76,9 @@ internal static class PlacementPreviewMaterialSource
                 foreach (var sourceMaterial in renderer.sharedMaterials)
                     if (sourceMaterial != null)
                     {
-                        material = sourceMaterial;
-                        Plugin.Log?.LogInfo($"Recycle orbit uses vanilla placement preview material '{material.name}' from '{constructable.previewPrefab.name}/{preview.name}'.");
-                        return material;
+                        vanillaPreviewMaterial = sourceMaterial;
+                        Plugin.Log?.LogInfo($"Recycle orbit uses vanilla placement preview material '{vanillaPreviewMaterial.name}' from '{constructable.previewPrefab.name}/{preview.name}'.");
+                        return vanillaPreviewMaterial;
                     }
         }
         return null;

@@ -546,10 +546,10 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         // Each closed scroll is offset from the lid centre by (index - (count - 1) / 2) * 0.4 of
         // the lid's bounds span along the bag's right axis, so the row is centred: with 3 scrolls
         // and a span of 0.5 the offsets are -0.2, 0 and +0.2. It is then pulled back along the
-        // normal by DisplayLidOpacity.
-        Vector3 spawnPosition = panelCenter + along * ((displayIndex - (displayCount - 1) * 0.5f) * boundsSpan * 0.4f) - panelNormal * DisplayLidOpacity;
+        // normal by 0.3.
+        Vector3 spawnPosition = panelCenter + along * ((displayIndex - (displayCount - 1) * 0.5f) * boundsSpan * 0.4f) - panelNormal * 0.3f;
 
-        Quaternion closedBagRotation = luggageSpawnLayouts[displayLuggage].Item1[0].rotation;
+        Quaternion closedBagRotation = luggageSpawnLayouts[displayLuggage].spawnSpots[0].rotation;
         // The closed-bag spawn rotation is tilted so the bag's up axis lines up with the lid
         // normal, which lays the scroll flat against the lid.
         Quaternion spawnRotation = Quaternion.FromToRotation(displayLuggage.transform.up, panelNormal) * closedBagRotation;
@@ -595,7 +595,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         // The cargo spawns one unit above the interactor's centre, pushed forward along the look
         // direction. Its state is set to Ground so it starts as a loose world item.
         Vector3 forward = interactor.data.lookDirection.normalized;
-        Vector3 spawnPosition = interactor.Center + forward * StandingPaperHeight + Vector3.up;
+        Vector3 spawnPosition = interactor.Center + forward * 0.6f + Vector3.up;
         Item cargo = PhotonNetwork.InstantiateItemRoom(offer.TargetItem.gameObject.name, spawnPosition, Quaternion.LookRotation(forward, Vector3.up), true)
             .GetComponent<Item>();
         cargo.itemState = ItemState.Ground;
@@ -796,10 +796,10 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
         offer.State = ContractState.Completed;
         // A transport cargo whose cooked amount, uses or remaining-use percentage changed since
-        // pickup earns only Reward * 10 / HelicopterTicketPrice, with a floor of 1. The integer
-        // division truncates, so any reward below the ticket price / 10 pays exactly 1.
+        // pickup earns only 10% of its Reward, with a floor of 1. The integer division
+        // truncates, so any reward below 10 pays exactly 1.
         int reward = offer.Kind == ContractKind.Transport && !MatchesTransportIntegrity(offer, data)
-            ? Math.Max(1, offer.Reward * 10 / HelicopterTicketPrice)
+            ? Math.Max(1, offer.Reward * 10 / 100)
             : offer.Reward;
         coins += reward;
         PlayTaskCompletedFeedback();

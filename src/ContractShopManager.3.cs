@@ -174,7 +174,7 @@ namespace BingBongContracts
                 return;
             }
             // Pings from more than 7 units away clear the pending selection rather than arming it.
-            if (Vector3.Distance(pinger.Center, display.Item.transform.position) > 7f)
+            if (Vector3.Distance(pinger.Center, display.Item.transform.position) > ShopUseDistance)
             {
                 pingSelections.Remove(pingerViewId);
                 return;
@@ -182,8 +182,8 @@ namespace BingBongContracts
             // A purchase takes two pings on the same display by the same player within 4 seconds;
             // the first ping, a different display or a stale one only records a new selection.
             if (!pingSelections.TryGetValue(pingerViewId, out var selection) ||
-                selection.Item1 != display.ViewId ||
-                Time.time - selection.Item2 > 4f)
+                selection.displayViewId != display.ViewId ||
+                Time.time - selection.pingTime > DoublePingWindow)
             {
                 pingSelections[pingerViewId] = (display.ViewId, Time.time);
                 return;
@@ -475,8 +475,8 @@ namespace BingBongContracts
                 {
                     string colour = LocalizedText.GetText(colorKey);
                     string unit = LocalizedText.GetText("BINGBONG_COLLECTION_COLOR_UNIT");
-                    string same = $"{colour} {unit}×{offer.CollectionTargets.Count}";
-                    return LocalizedText.GetText("BINGBONG_CONTRACT_COLLECT").Replace("#", same);
+                    string familyText = $"{colour} {unit}×{offer.CollectionTargets.Count}";
+                    return LocalizedText.GetText("BINGBONG_CONTRACT_COLLECT").Replace("#", familyText);
                 }
             }
 
@@ -616,7 +616,7 @@ namespace BingBongContracts
                     .Find(light => light.GetInstanceID() == shop.ShopId);
                 RespawnChest scoutStatue = MapHandler.BaseCampScoutStatue;
                 float maximumDistance = shop.Progress == 0
-                    ? CampfireNpcRayDistance
+                    ? 20f
                     : campfire != null && scoutStatue != null
                         ? Vector3.ProjectOnPlane(
                             scoutStatue.transform.position - campfire.transform.position,

@@ -232,10 +232,10 @@ namespace BingBongContracts
             // Beach camps always skip the authored anchor and use the campfire-relative placement.
             if (campfire.advanceToSegment != Segment.Beach &&
                 TryGetAuthoredShopAnchor(campfire, out Vector3 preferredPosition, out Vector3 lookTarget) &&
-                TryFindShopPlacement(preferredPosition, lookTarget, displayPrefabs, out ShopPlacement wideRegionPlacement, true))
-                return CreateShop(id, wideRegionPlacement, appearance);
+                TryFindShopPlacement(preferredPosition, lookTarget, displayPrefabs, out ShopPlacement anchorPlacement, true))
+                return CreateShop(id, anchorPlacement, appearance);
             // Keep the former checkpoint placement when there is no authored landmark for the source camp.
-            if (!TryFindShopPlacement(campfire.transform.position + outward * 5f - side * 1.5f,
+            if (!TryFindShopPlacement(campfire.transform.position + outward * CampfireNpcDistance - side * 1.5f,
                 campfire.transform.position, displayPrefabs, out ShopPlacement placement, true)) return null;
             return CreateShop(id, placement, appearance);
         }
@@ -251,7 +251,7 @@ namespace BingBongContracts
             if (region == RouteRegion.Citadel)
             {
                 // At Citadel the shop stands 5 units to the statue's left and faces the statue.
-                position = scoutStatue.transform.position - scoutStatue.transform.right * 5f;
+                position = scoutStatue.transform.position - scoutStatue.transform.right * CitadelStatueRightDistance;
                 lookTarget = scoutStatue.transform.position;
                 return true;
             }
@@ -266,7 +266,7 @@ namespace BingBongContracts
                 scoutStatue.transform.position - campfire.transform.position, Vector3.up).normalized;
             // Otherwise the shop stands 5 units from the statue on the campfire's side and faces
             // the campfire.
-            position = scoutStatue.transform.position - outwardFromStatue * 5f;
+            position = scoutStatue.transform.position - outwardFromStatue * ScoutShopStatueGap;
             lookTarget = campfire.transform.position;
             return true;
         }
@@ -409,7 +409,7 @@ namespace BingBongContracts
         private static bool TryFindTopGround(Vector3 candidate, out RaycastHit ground)
         {
             ground = default;
-            int hitCount = Physics.RaycastNonAlloc(candidate + Vector3.up * 8f, Vector3.down, PlacementRaycastBuffer,
+            int hitCount = Physics.RaycastNonAlloc(candidate + Vector3.up * CampfireNpcRayHeight, Vector3.down, PlacementRaycastBuffer,
                 CampfireNpcRayDistance, HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore);
             float nearestDistance = float.MaxValue;
             for (int i = 0; i < hitCount; i++)
@@ -438,7 +438,7 @@ namespace BingBongContracts
                 // a flat level.
                 float expectedHeight = surface.point.y - (surface.normal.x * (probePoint.x - surface.point.x)
                     + surface.normal.z * (probePoint.z - surface.point.z)) / surface.normal.y;
-                int hitCount = Physics.RaycastNonAlloc(probePoint + Vector3.up * 8f, Vector3.down, PlacementRaycastBuffer,
+                int hitCount = Physics.RaycastNonAlloc(probePoint + Vector3.up * CampfireNpcRayHeight, Vector3.down, PlacementRaycastBuffer,
                     CampfireNpcRayDistance, HelperFunctions.terrainMapMask, QueryTriggerInteraction.Ignore);
                 bool supported = false;
                 for (int hitIndex = 0; hitIndex < hitCount; hitIndex++)
@@ -446,7 +446,7 @@ namespace BingBongContracts
                     RaycastHit hit = PlacementRaycastBuffer[hitIndex];
                     // Hits on the same collider as the centre hit get a fixed 0.5 tolerance. Hits
                     // on other colliders must match the plane within PlacementSupportTolerance.
-                    float tolerance = hit.collider == surface.collider ? 0.5f : PlacementSupportTolerance;
+                    float tolerance = hit.collider == surface.collider ? SameSurfaceSupportTolerance : PlacementSupportTolerance;
                     if (hit.normal.y < CampfireNpcMinGroundNormalY ||
                         Mathf.Abs(hit.point.y - expectedHeight) > tolerance) continue;
                     supported = true;
@@ -483,18 +483,18 @@ namespace BingBongContracts
                     Physics.OverlapBox(bodyCenter, new Vector3(halfExtents.x, 0.9f, halfExtents.y), rotation,
                         ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore),
                     ground.point, ground.normal, bodyCenter, rotation * Vector3.right, rotation * Vector3.forward,
-                    halfExtents, 0.55f, ground.collider)) return false;
+                    halfExtents, DisplayHighObstacleMinHeight, ground.collider)) return false;
             float lidBottom = 0.63f;
             // The lid box spans 0.63 to 1.8: half-height 0.585, centre 1.215. It is pushed forward
             // by one half-depth to cover the space in front of the case.
-            float lidHalfHeight = (1.8f - lidBottom) * 0.5f;
+            float lidHalfHeight = (DisplayObstacleHeight - lidBottom) * 0.5f;
             Vector3 lidCenter = ground.point + up * (lidBottom + lidHalfHeight)
                 + rotation * Vector3.forward * halfExtents.y;
             return !HasRaisedCollider(
                 Physics.OverlapBox(lidCenter, new Vector3(halfExtents.x, lidHalfHeight, halfExtents.y), rotation,
                     ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore),
                 ground.point, ground.normal, lidCenter, rotation * Vector3.right, rotation * Vector3.forward,
-                halfExtents, 0.55f, ground.collider);
+                halfExtents, DisplayHighObstacleMinHeight, ground.collider);
         }
 
         private static bool HasRaisedCollider(Collider[] colliders, Vector3 groundPoint, Vector3 surfaceNormal,
@@ -554,10 +554,10 @@ namespace BingBongContracts
             Vector3 normal = ground.normal.normalized;
             Quaternion rotation = Quaternion.LookRotation(
                 Vector3.ProjectOnPlane(footprintForward, normal).normalized, normal);
-            float height = PingTargetRadius;
+            float height = 1.25f;
             // A cheap box overlap first: with nothing in the slab above the surface there is no
             // need for the 25 raycasts.
-            if (Physics.OverlapBox(ground.point + normal * (0.55f + height * 0.5f),
+            if (Physics.OverlapBox(ground.point + normal * (DisplayHighObstacleMinHeight + height * 0.5f),
                     new Vector3(halfExtents.x, height * 0.5f, halfExtents.y), rotation,
                     ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore).Length == 0) return false;
             int blockedSamples = 0;
@@ -572,7 +572,7 @@ namespace BingBongContracts
                     Vector3 sample = ground.point + footprintRight * x + footprintForward * z;
                     float surfaceHeight = ground.point.y - (ground.normal.x * (sample.x - ground.point.x)
                         + ground.normal.z * (sample.z - ground.point.z)) / ground.normal.y;
-                    int hitCount = Physics.RaycastNonAlloc(new Vector3(sample.x, ground.point.y + 8f, sample.z),
+                    int hitCount = Physics.RaycastNonAlloc(new Vector3(sample.x, ground.point.y + CampfireNpcRayHeight, sample.z),
                         Vector3.down, PlacementRaycastBuffer, CampfireNpcRayDistance, HelperFunctions.terrainMapMask,
                         QueryTriggerInteraction.Ignore);
                     float highestHeight = float.NegativeInfinity;
@@ -584,7 +584,7 @@ namespace BingBongContracts
                     }
                     // A sample is blocked when a walkable surface rises at least 0.55 above the
                     // footprint plane at that point.
-                    if (highestHeight - surfaceHeight < 0.55f) continue;
+                    if (highestHeight - surfaceHeight < DisplayHighObstacleMinHeight) continue;
                     blockedSamples++;
                     // Per-display checks pass 1, so any blocked sample rejects a spot. The
                     // whole-shop check passes 5, so only broad cover rejects the layout.

@@ -36,15 +36,14 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         }
 
         var outward = radial / radius;
-        var crossDirection = Vector3.Cross(Vector3.up, outward);
-        var lateral = crossDirection.normalized;
+        var lateral = Vector3.Cross(Vector3.up, outward).normalized;
         // Adds up to six extra rings, each 0.5 inward, and never closer than 0.5 to the target.
         // For example, radius 2.2 gives floor(min(3, 1.7) / 0.5) = 3, so rings sit at 2.2, 1.7,
         // 1.2 and 0.7.
         var levelCount = Mathf.FloorToInt(Mathf.Min(
             3f,
             Mathf.Max(0f, radius - 0.5f)) / 0.5f);
-        var searchPositions = new List<(Vector3 Position, float ViewSquared)>();
+        var searchPositions = new List<(Vector3 Position, float DistanceSquared)>();
 
         for (var level = 0; level <= levelCount; level++)
         {
@@ -84,7 +83,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
         // Closest to the preferred spot first. List.Sort is not stable, so the order of equal
         // distances is not fixed.
-        searchPositions.Sort((left, right) => left.ViewSquared.CompareTo(right.ViewSquared));
+        searchPositions.Sort((left, right) => left.DistanceSquared.CompareTo(right.DistanceSquared));
 
         var ordered = new Vector3[searchPositions.Count];
         for (var index = 0; index < searchPositions.Count; index++)
@@ -160,7 +159,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
     }
 
     private CampShop CreateShop(
-        int key,
+        int shopId,
         ShopPlacement placement,
         NpcAppearance appearance)
     {
@@ -175,7 +174,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
             data: appearance.ToInstantiationData());
         var inventory = npc.GetComponent<ShopBackpackInventory>();
         return new CampShop(
-            key,
+            shopId,
             npc,
             inventory,
             appearance.Variant,
@@ -331,15 +330,15 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         CampShop shop,
         BlindBoxOffer offer,
         int index,
-        int count = 0)
+        int repeatIndex = 0)
     {
         // The first offer sits 2 to the NPC's right, and every other offer sits 2 to its left.
-        // Repeated copies move further right by StandingPaperHeight each time.
+        // Repeated copies move further right by 0.6 each time.
         var sideOffset = index == 0 ? 2f : -2f;
         var item = GiftItemRegistry.Spawn(
             shop.Npc.transform.position
                 + shop.Npc.transform.right * sideOffset
-                + shop.Npc.transform.right * count * StandingPaperHeight
+                + shop.Npc.transform.right * repeatIndex * 0.6f
                 + Vector3.up,
             shop.Npc.transform.forward,
             offer.Kind);
@@ -538,7 +537,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         }
 
         var position = buyer.Center + buyer.data.lookDirection.normalized
-                    * StandingPaperHeight
+                    * 0.6f
                 + Vector3.up;
         // The bought item is a fresh network copy placed in front of the buyer. The display's
         // instance data is copied onto it, and the buyer picks it up.
@@ -593,7 +592,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
                     display.SpotIndex,
                     display.SaleCount);
             }
-            else if (display.SaleCount < 5
+            else if (display.SaleCount < MaxProductStock
                 && ContractCatalog.IsRestockableProduct(product.Item)
                 && random.NextDouble() < FoodRestockChance)
             {
@@ -798,7 +797,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         DisplayItem nearest = null;
         // The search radius is 1.25, compared in squared units. Each closer hit shrinks the
         // radius, so the nearest display within 1.25 wins.
-        var maxDistance = 1.25f * 1.25f;
+        var maxDistance = PingTargetRadius * PingTargetRadius;
 
         foreach (var display in displays.Values)
         {
@@ -856,7 +855,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
         var collider = blocker.AddComponent<CapsuleCollider>();
         collider.radius = CampfireNpcCapsuleRadius;
-        collider.height = 1.8f;
+        collider.height = CampfireNpcCapsuleHeight;
 
         var body = blocker.AddComponent<Rigidbody>();
         body.isKinematic = true;
@@ -870,14 +869,14 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         Item prefab,
         int spotIndex)
     {
-        var slot = luggageSpawnLayouts[container];
-        var position = slot.Item1[spotIndex];
+        var layout = luggageSpawnLayouts[container];
+        var spot = layout.spawnSpots[spotIndex];
         return SpawnDisplayItem(
             container,
             prefab,
-            position.position,
-            position.rotation,
-            slot.Item2);
+            spot.position,
+            spot.rotation,
+            layout.layoutSource);
     }
 
     private Item SpawnDisplayItem(
@@ -892,7 +891,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         // the luggage's own offset spawn. All other loot is simply centred on the slot.
         var offsetSpawn = poseSource != null
             && lootData != null
-            && ((int)lootData.spawnLocations & 0x7501FC00) != 0;
+            && (lootData.spawnLocations & OriginalLuggageSpawnPools) != 0;
 
         var item = PhotonNetwork.InstantiateItemRoom(
             prefab.gameObject.name,
@@ -955,7 +954,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         var lateral = Vector3.Cross(Vector3.up, outward).normalized;
         // Spreads displayCount papers 0.55 apart around the centre. For example, 3 papers get
         // offsets of -0.55, 0 and 0.55.
-        var lateralOffset = (displayIndex - (displayCount - 1) * 0.5f) * 0.55f;
+        var lateralOffset = (displayIndex - (displayCount - 1) * 0.5f) * StandingPaperSpacing;
         return new Vector3(
             bounds.center.x,
             bounds.max.y + StandingPaperHeight,
@@ -1041,7 +1040,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         // transforms.
         if (luggageSpawnLayouts.TryGetValue(container, out var entry))
         {
-            return entry.Item1;
+            return entry.spawnSpots;
         }
 
         if (layout is LuggageLayout.Original)

@@ -385,7 +385,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         else Destroy(gameObject);
     }
 
-    internal bool IsShopItems(Item i) => displays.ContainsKey(i.photonView.ViewID);
+    internal bool IsShopItem(Item item) => displays.ContainsKey(item.photonView.ViewID);
 
     internal bool IsDisplayLuggage(Luggage luggage)
     {
@@ -453,7 +453,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         {
             keeper = PhotonView.Find(state.keeper)?.gameObject;
             if (keeper == null || keeper.GetComponent<ShopBackpackInventory>()?.Visual == null) return false;
-            foreach (int view in state.containers) { var containerView = PhotonView.Find(view); if (containerView == null || containerView.GetComponent<Luggage>() == null) return false; }
+            foreach (int viewId in state.containers) { var containerView = PhotonView.Find(viewId); if (containerView == null || containerView.GetComponent<Luggage>() == null) return false; }
             foreach (NetworkDisplay saved in state.displays)
             {
                 var view = PhotonView.Find(saved.view);
@@ -501,7 +501,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         shop.Progress = state.progress;
         shop.StockState = (ShopStockState)state.stock;
         shop.Containers.Clear();
-        foreach (int view in state.containers) shop.Containers.Add(PhotonView.Find(view).GetComponent<Luggage>());
+        foreach (int viewId in state.containers) shop.Containers.Add(PhotonView.Find(viewId).GetComponent<Luggage>());
         var seen = new HashSet<int>();
         foreach (NetworkDisplay saved in state.displays)
         {
@@ -551,16 +551,16 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         if (ropeTier != null) ropeTier.enabled = false;
     }
 
-    internal bool IsProtectedDisplay(Item item) => IsShopItems(item) || item.GetComponent<RecycleOrbitHoverTarget>() != null || item.GetComponent<PaperBurnDissolveEffect>() is { IsBurning: true };
+    internal bool IsProtectedDisplay(Item item) => IsShopItem(item) || item.GetComponent<RecycleOrbitHoverTarget>() != null || item.GetComponent<PaperBurnDissolveEffect>() is { IsBurning: true };
 
     internal bool HasPendingRestore => pendingRestore != null;
 
     internal void SaveQuicksaveState()
     {
         if (!runActive || !IsHost || RunManager.Instance == null) return;
-        CampShop shopBeforeSnowysPeak = departureShop;
+        CampShop shop = departureShop;
         // No shop state is saved while the shop is in the Peak region.
-        if (shopBeforeSnowysPeak?.Region == RouteRegion.Peak) return;
+        if (shop?.Region == RouteRegion.Peak) return;
         try
         {
             string path = NativeSnapshotPath();

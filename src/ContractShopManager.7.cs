@@ -70,7 +70,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
       if (migrated)
       {
         File.WriteAllText(path, SerializeState(loaded));
-        log.LogInfo($"Migrated BingBong quicksave state to v{7}");
+        log.LogInfo($"Migrated BingBong quicksave state to v{SaveStateVersion}");
       }
 
       pendingRestore = loaded;
@@ -164,18 +164,18 @@ internal sealed partial class ContractShopManager : MonoBehaviour
     if (state == null
       || state.shop == null
       || state.contracts == null
-      || state.version < 6
-      || state.version > 7)
+      || state.version < MinimumSupportedSaveStateVersion
+      || state.version > SaveStateVersion)
     {
       return false;
     }
 
     // Version 6 predates greedyAscent, so it is forced off and the state is marked for rewrite as
     // version 7.
-    if (state.version < 7)
+    if (state.version < SaveStateVersion)
     {
       state.greedyAscent = false;
-      state.version = 7;
+      state.version = SaveStateVersion;
       migrated = true;
     }
 
@@ -224,7 +224,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
   {
     SaveState state = new()
     {
-      version = 7,
+      version = SaveStateVersion,
       runId = RunManager.Instance.RunId.ToString(),
       coins = coins,
       light = campfireLightOrdinal,
@@ -305,7 +305,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
     // The spot transform is stored relative to its container so it can be rebuilt under a newly
     // spawned container of the same prefab.
-    Transform spot = luggageSpawnLayouts[display.Container].Item1[display.SpotIndex];
+    Transform spot = luggageSpawnLayouts[display.Container].spawnSpots[display.SpotIndex];
     Vector3 localPosition = display.Container.transform.InverseTransformPoint(spot.position);
     Quaternion localRotation = Quaternion.Inverse(display.Container.transform.rotation) * spot.rotation;
     saved.px = localPosition.x;
@@ -601,7 +601,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
   private void RestoreProductSlot(Luggage container, ProductSave saved)
   {
-    List<Transform> spots = luggageSpawnLayouts[container].Item1;
+    List<Transform> spots = luggageSpawnLayouts[container].spawnSpots;
     // The spot list is padded with nulls so a saved index beyond the layout's current size can be
     // assigned; a saved spot of 5 on a 3-entry list adds three nulls.
     while (spots.Count <= saved.spot)
@@ -984,7 +984,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
       RouteRegion.Gloom ||
       (departureShop.Region == RouteRegion.Mesa && mapTombOpen);
     builder.AppendLine($"Special collection eligible now: {eligible}");
-    builder.AppendLine($"Special collection chance: {0.7:P0}");
+    builder.AppendLine($"Special collection chance: {ContractCatalog.SpecialCollectionChance:P0}");
     builder.AppendLine($"Special collection candidates: {regionCandidates}");
 
     List<ContractOffer> shopOffers = [];

@@ -371,7 +371,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
     /// Positions tried around the spot when searching for room for the shop layout; the arguments
     /// are (3f, 0.5f).
     /// </summary>
-    private static readonly Vector2[] LocalShopLayoutSearchOffsets = CreateRadialOffsets(3f, 0.5f);
+    private static readonly Vector2[] LocalShopLayoutSearchOffsets = CreateRadialOffsets(ShopLayoutSearchDistance, ShopLayoutSearchStep);
     private static readonly Vector2[] DisplayAdjustmentOffsets = CreateLateralOffsets(0.5f, 0.1f);
     /// <summary>
     /// Eight ground checks around a candidate spot: four straight axes at 0.8 and four diagonals at
@@ -410,7 +410,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
         AccessTools.Method(typeof(CustomTypeRPCSerialization), "DeserializeItemData");
     private readonly List<ContractOffer> contracts = new List<ContractOffer>();
     private readonly HashSet<SpecialTaskId> usedSpecialTasks = new HashSet<SpecialTaskId>();
-    private readonly Dictionary<int, (float fade, float heat)> activeFeeds = new Dictionary<int, (float, float)>();
+    private readonly Dictionary<int, (float startTime, float duration)> activeFeeds = new Dictionary<int, (float, float)>();
     private readonly HashSet<int> pullLatchedPlayers = new HashSet<int>();
     private readonly Dictionary<(int, int), Vector3> specialLastPositions = new Dictionary<(int, int), Vector3>();
     private readonly Dictionary<int, float> specialAnchorHeights = new Dictionary<int, float>();
@@ -420,15 +420,15 @@ internal sealed partial class ContractShopManager : MonoBehaviour
     private readonly List<SphereCollider> cachedGeyserAreas = new List<SphereCollider>();
     private readonly Dictionary<int, DisplayItem> displays = new Dictionary<int, DisplayItem>();
     /// <summary>
-    /// Keeps each luggage's original spawn spots and prefab so they can be put back after shop
+    /// Keeps each luggage's spawn spots and layout source so they can be put back after shop
     /// edits.
     /// </summary>
-    private readonly Dictionary<Luggage, (List<Transform> originalSpawnSpots, Luggage originalPrefab)> luggageSpawnLayouts =
+    private readonly Dictionary<Luggage, (List<Transform> spawnSpots, Luggage layoutSource)> luggageSpawnLayouts =
         new Dictionary<Luggage, (List<Transform>, Luggage)>();
     private readonly System.Random random = new System.Random();
     private readonly Dictionary<int, string> restoredPlayers = new Dictionary<int, string>();
     /// <summary>
-    /// Ping selection per key: which serial was chosen and the time that choice expires.
+    /// Ping selection per pinging player: which display was pinged and when.
     /// </summary>
-    private readonly Dictionary<int, (int serial, float expires)> pingSelections = new Dictionary<int, (int, float)>();
+    private readonly Dictionary<int, (int displayViewId, float pingTime)> pingSelections = new Dictionary<int, (int, float)>();
 }

@@ -54,26 +54,26 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
     private static void PlayTaskCompletedFeedback()
     {
-        Character characterFeedback = Character.localCharacter;
-        if (characterFeedback == null)
+        Character character = Character.localCharacter;
+        if (character == null)
         {
             return;
         }
 
         // The loud copy is built once and cached for later plays.
-        taskCompletedSfx ??= CreateLoudFeedbackSfx(characterFeedback.refs.items?.cookSfx);
+        taskCompletedSfx ??= CreateLoudFeedbackSfx(character.refs.items?.cookSfx);
         taskCompletedSfx?.Play(default);
     }
 
     private static void PlayTaskFailedFeedback()
     {
-        Character characterFeedback = Character.localCharacter;
-        if (characterFeedback == null)
+        Character character = Character.localCharacter;
+        if (character == null)
         {
             return;
         }
 
-        taskFailedSfx ??= CreateLoudFeedbackSfx(characterFeedback.refs.afflictions.injuryFire);
+        taskFailedSfx ??= CreateLoudFeedbackSfx(character.refs.afflictions.injuryFire);
         taskFailedSfx?.Play(default);
     }
 
@@ -279,19 +279,19 @@ internal sealed partial class ContractShopManager : MonoBehaviour
 
         // A new feed from the same giver replaces the earlier entry, so only the latest start time
         // is judged.
-        this.activeFeeds[giverId] = ValueTuple.Create(Time.time, duration);
+        this.activeFeeds[giverId] = (Time.time, duration);
     }
 
     internal void HandleFeedEnded(int giverId)
     {
-        if (!this.activeFeeds.Remove(giverId, out ValueTuple<float, float> feed))
+        if (!this.activeFeeds.Remove(giverId, out var feed))
         {
             return;
         }
 
         // A feed counts only when it ran its full duration; the 0.1 second slack absorbs frame
         // timing, e.g. start 10.0, duration 2.0 still counts when it ends at 11.95.
-        if (Time.time + 0.1f >= feed.Item1 + feed.Item2)
+        if (Time.time + 0.1f >= feed.startTime + feed.duration)
         {
             this.ReportSpecialTaskProgress(SpecialTaskId.FeedTeammate);
         }
@@ -444,18 +444,18 @@ internal sealed partial class ContractShopManager : MonoBehaviour
             // Keyed by item guid, so recooking one food replaces its earlier doneness rather than
             // adding a new one.
             offer.SpecialCookedAmounts[item.data.guid] = cookedAmount;
-            HashSet<int> distinctFoods = new HashSet<int>();
+            HashSet<int> distinctDoneness = new HashSet<int>();
             foreach (int amount in offer.SpecialCookedAmounts.Values)
             {
                 if (amount > 0)
                 {
-                    distinctFoods.Add(amount);
+                    distinctDoneness.Add(amount);
                 }
             }
 
             // Progress is the number of distinct doneness values above zero, e.g. amounts {1, 1,
             // 2} give progress 2.
-            offer.Progress = Math.Min(offer.RequiredCount, distinctFoods.Count);
+            offer.Progress = Math.Min(offer.RequiredCount, distinctDoneness.Count);
             if (offer.Progress >= offer.RequiredCount)
             {
                 this.CompleteSpecialOffer(offer);
@@ -723,7 +723,7 @@ internal sealed partial class ContractShopManager : MonoBehaviour
             bool eligible = !character.data.dead && (vine
                 ? character.data.isVineClimbing
                 : character.data.isSprinting && character.data.isGrounded);
-            ValueTuple<int, int> key = ValueTuple.Create(offer.Id, character.photonView.ViewID);
+            (int, int) key = (offer.Id, character.photonView.ViewID);
             if (!eligible)
             {
                 this.specialLastPositions.Remove(key);

@@ -97,7 +97,7 @@ internal sealed class ContractOffer
     public float RequiredUseRemainingPercentage;
 
     /// <summary>
-    /// Accepted covers every state other than Available, including settled ones.
+    /// Accepted covers every state other than Offered, including settled ones.
     /// </summary>
     public bool Accepted => State != ContractState.Offered;
 

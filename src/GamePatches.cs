@@ -86,7 +86,7 @@ namespace BingBongContracts
 
             // The check below is always true here because ascentIndex is 8; it keeps the "and all
             // others" suffix consistent with how lower ascents from 2 upward are described.
-            if (__instance.ascentIndex == 8)
+            if (__instance.ascentIndex == GreedyAscentRegistry.DisplayAscentIndex)
             {
                 __instance.ascentTitle.text = LocalizedText.GetText("BINGBONG_GREEDY_ASCENT");
                 __instance.ascentDesc.text = LocalizedText.GetText("DESC_BINGBONG_GREEDY_ASCENT");
@@ -97,16 +97,16 @@ namespace BingBongContracts
             }
 
             // The reward is shown only on the highest unlocked ascent, and never on index -1.
-            bool current = __instance.ascentIndex == maxVisible && __instance.ascentIndex > -1;
-            __instance.reward.gameObject.SetActive(current);
-            if (current)
+            bool showReward = __instance.ascentIndex == maxVisible && __instance.ascentIndex > -1;
+            __instance.reward.gameObject.SetActive(showReward);
+            if (showReward)
             {
                 // Ascent data is offset by 2 from ascentIndex, so index -1 maps to entry 1 and the
                 // added ascent 8 maps to entry 10; the list must hold at least ascentIndex + 3
                 // entries.
                 AscentData.AscentInstanceData data = __instance.ascentData.ascents[__instance.ascentIndex + 2];
                 __instance.rewardText.text = data.localizedReward;
-                if (__instance.ascentIndex == 8)
+                if (__instance.ascentIndex == GreedyAscentRegistry.DisplayAscentIndex)
                 {
                     // Falls back to the captured vanilla material when no icon material for the
                     // added ascent is loaded, so the image never keeps a stale material.
@@ -309,12 +309,12 @@ namespace BingBongContracts
             PhotonView view = PhotonNetwork.GetPhotonView(characterID);
             // Only a thrower that is the local character is kept; a remote or unknown thrower
             // yields null, which clears any earlier mapping for the item.
-            Character character = view != null && view.TryGetComponent(out Character thrower) && thrower.IsLocal
+            Character localThrower = view != null && view.TryGetComponent(out Character thrower) && thrower.IsLocal
                 ? thrower
                 : null;
-            if (__instance.GetComponent<BananaPeel>() != null && character != null)
+            if (__instance.GetComponent<BananaPeel>() != null && localThrower != null)
             {
-                SpecialTaskEventRelay.Ensure(character)?.Report(
+                SpecialTaskEventRelay.Ensure(localThrower)?.Report(
                     SpecialTaskNetworkEvent.ThrownBananaPeel,
                     __instance.itemID);
             }
@@ -327,9 +327,9 @@ namespace BingBongContracts
             // The Unity instance ID keys the thrower map, so the entry is tied to this object and
             // not to the item type.
             int itemInstanceId = __instance.GetInstanceID();
-            if (character != null)
+            if (localThrower != null)
             {
-                mushroomThrowers[itemInstanceId] = character;
+                mushroomThrowers[itemInstanceId] = localThrower;
             }
             else
             {
@@ -827,7 +827,7 @@ namespace BingBongContracts
                 promotionRewardMaterialCaptured = true;
             }
 
-            if (ascent == 8)
+            if (ascent == GreedyAscentRegistry.DisplayAscentIndex)
             {
                 __instance.promotionUnlockIcon.material = GreedyAscentRegistry.GreedyRewardIconMaterial
                     ?? vanillaPromotionRewardMaterial;
@@ -929,9 +929,9 @@ namespace BingBongContracts
 
             // A raycast of 7 units finds the shop item; the ping is then sent at the item rather
             // than at the hit surface.
-            Interaction.instance.DoInteractableRaycasts(out IInteractible interactible, 7f);
+            Interaction.instance.DoInteractableRaycasts(out IInteractible interactible, ContractShopManager.ShopUseDistance);
             Item item = interactible as Item;
-            if ((object)item == null || !ContractShopManager.Instance.IsShopItems(item))
+            if (item is null || !ContractShopManager.Instance.IsShopItem(item))
             {
                 return true;
             }
@@ -1349,18 +1349,18 @@ namespace BingBongContracts
         }
 
         [HarmonyPatch(typeof(Snowball), "OnCollisionEnter"), HarmonyPrefix]
-        private static bool shopsnowball(Snowball __instance)
+        private static bool IgnoreShopSnowballCollisionEnter(Snowball __instance)
         {
-            if (ContractShopManager.Instance.IsShopItems(__instance.GetComponent<Item>()))
+            if (ContractShopManager.Instance.IsShopItem(__instance.GetComponent<Item>()))
             {
                 return false;
             }
             return true;
         }
         [HarmonyPatch(typeof(Snowball), "OnCollisionStay"), HarmonyPrefix]
-        private static bool shopsnowball1(Snowball __instance)
+        private static bool IgnoreShopSnowballCollisionStay(Snowball __instance)
         {
-            if (ContractShopManager.Instance.IsShopItems(__instance.GetComponent<Item>()))
+            if (ContractShopManager.Instance.IsShopItem(__instance.GetComponent<Item>()))
             {
                 return false;
             }
@@ -1380,10 +1380,10 @@ namespace BingBongContracts
                 return;
             }
 
-            Character local = Character.localCharacter;
-            bool selectedItem = local != null
-                && local.refs.items.currentSelectedSlot.IsSome
-                && !local.player.GetItemSlot(local.refs.items.currentSelectedSlot.Value).IsEmpty();
+            Character localCharacter = Character.localCharacter;
+            bool hasSelectedItem = localCharacter != null
+                && localCharacter.refs.items.currentSelectedSlot.IsSome
+                && !localCharacter.player.GetItemSlot(localCharacter.refs.items.currentSelectedSlot.Value).IsEmpty();
 
             // Wear and fuel slices are never interactable; the stash slice needs a held item, and
             // a storage slot needs a held item or stored contents, with its index inside the slot
@@ -1391,9 +1391,9 @@ namespace BingBongContracts
             __result = !__instance.isBackpackWear
                 && !__instance.jetpackFuelSlice
                 && (__instance.stashSlice
-                    ? selectedItem
+                    ? hasSelectedItem
                     : __instance.backpackSlot < inventory.Data.itemSlots.Length
-                    && (selectedItem || !inventory.Data.itemSlots[__instance.backpackSlot].IsEmpty()));
+                    && (hasSelectedItem || !inventory.Data.itemSlots[__instance.backpackSlot].IsEmpty()));
         }
 
         /// <summary>

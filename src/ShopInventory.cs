@@ -293,7 +293,7 @@ internal sealed class ShopBackpackInventory : MonoBehaviourPun
         // other players' slots can't be stored remotely.
         if (!PhotonNetwork.IsMasterClient || player == null || info.Sender != player.photonView.Owner
             || player.character == null
-            || Vector3.Distance(player.character.Center, GetComponent<Character>().Center) > 7)
+            || Vector3.Distance(player.character.Center, GetComponent<Character>().Center) > ContractShopManager.ShopUseDistance)
             return;
         var source = player.GetItemSlot(sourceSlot);
         // The guid check rejects a request whose source slot has changed since the client sent it.

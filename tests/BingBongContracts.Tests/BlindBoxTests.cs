@@ -81,7 +81,7 @@ public class BlindBoxTests
         world.Player.refs.items.photonView.RPC("DropItemRpc", RpcTarget.All,
             world.Player.refs.items.currentSelectedSlot.Value, new Vector3(5f, 0.5f, -6f), box.data);
         Host.Step();
-        Item dropped = Object.FindObjectsByType<GiftItem>(FindObjectsSortMode.None).Select(g => g.item).Single(i => !Game.Shop.IsShopItems(i));
+        Item dropped = Object.FindObjectsByType<GiftItem>(FindObjectsSortMode.None).Select(g => g.item).Single(i => !Game.Shop.IsShopItem(i));
         Vector3 place = dropped.Center();
         dropped.cooking.FinishCooking();
         Host.Step(3);

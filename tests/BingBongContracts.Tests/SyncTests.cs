@@ -108,13 +108,13 @@ public class SyncTests
         keeper.ViewID = 0; // the keeper has not reached this client yet
         SetHostState(state.ToString());
         Assert.Empty(Game.Shop.ContractOffers);
-        Assert.False(Game.Shop.IsShopItems(productItem));
+        Assert.False(Game.Shop.IsShopItem(productItem));
 
         keeper.ViewID = (int)state["keeper"];
         productItem.transform.position += Vector3.up * 3f;
         Host.StepSeconds(0.5f);
         Assert.Contains(Game.Shop.ContractOffers, o => o.Id == accepted.Id && o.Accepted);
-        Assert.All(state["displays"], d => Assert.True(Game.Shop.IsShopItems(PhotonView.Find((int)d["view"]).GetComponent<Item>())));
+        Assert.All(state["displays"], d => Assert.True(Game.Shop.IsShopItem(PhotonView.Find((int)d["view"]).GetComponent<Item>())));
         Assert.Equal((float)product["pose"][1], productItem.transform.position.y);
         Assert.NotNull(page.GetComponent<BingBongContractPageVisual>());
         Host.StepSeconds(0.5f);
@@ -131,7 +131,7 @@ public class SyncTests
         // A display that leaves the host's state is unregistered here; the host destroys it.
         state["displays"] = new JArray(state["displays"].Where(d => d != product));
         SetHostState(state.ToString());
-        Assert.False(Game.Shop.IsShopItems(productItem));
+        Assert.False(Game.Shop.IsShopItem(productItem));
         Assert.True(productItem != null);
         Assert.Empty(Host.Exceptions);
     }
